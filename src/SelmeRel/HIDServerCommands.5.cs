@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using WebSocketSharp;
 using WebSocketSharp.Server;
 using WebSocketSharp.Net;
-using RawInput.Win32;
+using static RawInput.Win32;
 using System.Security.Principal;
 using System.Threading;
 using System.Net.NetworkInformation;
@@ -16,6 +16,7 @@ using System.Linq;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using PIA.SpMikeCtrl;
+using CyteRaVirtualChannels;
 
 namespace SelmeRel
 {
@@ -771,7 +772,7 @@ namespace SelmeRel
 				SocketDesktopGateway._services.Add(this);
 			}
 
-			if (this.IsRemoteSession(clientSessionId))
+			if (IsRemoteSession(clientSessionId))
 			{
 				var localSessionInfo = Process.GetCurrentProcess().SessionId;
 				Trace.WriteLine($"HidServerCommand Open Connection between desktop sessions {clientSessionId} (client) and {localSessionInfo} (server)");

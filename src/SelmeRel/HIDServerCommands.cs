@@ -13,7 +13,7 @@ using CyteRaVirtualChannels;
 using System.Runtime.InteropServices;
 using System.Drawing;
 using System.Windows.Forms;
-using RawInput.Win32;
+using static RawInput.Win32;
 using System.IO;
 using System.Security.Cryptography;
 using System.Reflection;
@@ -25,6 +25,7 @@ using Concentus.Oggfile;
 using System.Timers;
 using OggVorbisEncoder;
 using OggVorbisEncoder.Setup;
+using Encoding = System.Text.Encoding;
 
 namespace SelmeRel
 {
@@ -150,11 +151,6 @@ namespace SelmeRel
 		private long _lastSendTicks;
 		private long _lastReceiveTicks;
 		private long _openCompletedTicks;
-
-		public HIDServerCommands() {
-			connectionID = ++connectionCounter;
-			connectionTime = DateTime.Now;
-		}
 
 		[DllImport("User32.dll", SetLastError = true)]
 		static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, WindowPosFlags uFlags);

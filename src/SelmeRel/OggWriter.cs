@@ -38,12 +38,11 @@ namespace SelmeRel
 
             var info = VorbisInfo.InitVariableBitRate(channels, sampleRate, VbrQuality);
             _oggStream = new OggStream(new Random().Next());
-            var headerBuilder = new HeaderPacketBuilder();
             var comments = new Comments();
 
-            _oggStream.PacketIn(headerBuilder.BuildInfoPacket(info));
-            _oggStream.PacketIn(headerBuilder.BuildCommentsPacket(comments));
-            _oggStream.PacketIn(headerBuilder.BuildBooksPacket(info));
+            _oggStream.PacketIn(HeaderPacketBuilder.BuildInfoPacket(info));
+            _oggStream.PacketIn(HeaderPacketBuilder.BuildCommentsPacket(comments));
+            _oggStream.PacketIn(HeaderPacketBuilder.BuildBooksPacket(info));
             FlushPages(_oggStream, _output, force: true);
 
             _processingState = ProcessingState.Create(info);

@@ -1,3 +1,4 @@
+using Access4u;
 using Tordadex;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -167,7 +168,7 @@ namespace SelmeRel
         /// </summary>
         public static void dumpVersion()
         {
-            JObject versionObj = readJSON("version.json");
+            JObject versionObj = readJSON(InstallationDir + "\\" + "version.json");
             if (versionObj != null)
             {
                 versionObj["currentVersion"] = Application.ProductName + "-" + Application.ProductVersion;

@@ -1,4 +1,5 @@
 using RawInput;
+using Tordadex;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -22,7 +22,7 @@ namespace SelmeRel
                 sessionId = Process.GetCurrentProcess().SessionId;
                 // Any earlier client is closed and dropped before a new one is created, so only
                 // one connection exists at a time.
-                if (_controllerClient != null || _controllerClient?.IsConnected == true)
+                if (_controllerClient != null || _controllerClient?.ReadyState == WebSocketState.Open)
                 {
                     _controllerClient.Close();
                     _controllerClient = null;
