@@ -10,10 +10,6 @@ namespace SelmeRel
     // moves its members out of here into their own file.
     public partial class HIDServerCommands : WebSocketBehavior
     {
-        // issue 3
-        private string GetBaseFile(string name) => throw new NotImplementedException("issue 3: GetBaseFile");
-        private bool isInTheBox(string path) => throw new NotImplementedException("issue 3: isInTheBox");
-
         // issue 4
         private class StartParams
         {
