@@ -106,8 +106,9 @@ namespace RawInput
         [DllImport("user32.dll", SetLastError = true)]
         public static extern bool UnregisterDeviceNotification(IntPtr handle);
 
-        [DllImport("kernel32.dll")]
-        public static extern int GetLastError();
+        /// <summary>The error code of the last call above (declared with SetLastError), as the runtime
+        /// saved it; calling kernel32's GetLastError through P/Invoke could read a later one.</summary>
+        public static int GetLastError() => Marshal.GetLastWin32Error();
 
         [DllImport("wtsapi32.dll", SetLastError = true)]
         public static extern bool WTSQuerySessionInformation(IntPtr hServer, int sessionId, WTSInfoClass wtsInfoClass, out IntPtr ppBuffer, out int pBytesReturned);

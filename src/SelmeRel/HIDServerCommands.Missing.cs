@@ -48,11 +48,5 @@ namespace SelmeRel
         void OnClientConnectionClose(object sender, CloseEventArgs e) { }
         void OnMessageFromClientConnection(object sender, MessageEventArgs e) { }
         void CloseRedirection() { }
-
-        // issue 8
-        protected void GetNumSpMikeDevices(JObject o) => throw new NotImplementedException("issue 8");
-        protected void SetLEDStateForDevice(JObject o) => throw new NotImplementedException("issue 8");
-        protected void ListDisplayStatesForDevice(JObject o) => throw new NotImplementedException("issue 8");
-        protected void SetDisplayStateForDevice(JObject o) => throw new NotImplementedException("issue 8");
     }
 }

@@ -252,8 +252,8 @@ namespace SelmeRel {
             }
             else
             {
-                registrations[kv] = 1;
                 RegisterForInput(deviceInfo.Usage, deviceInfo.UsagePage);
+                registrations[kv] = 1;
             }
         }
 
