@@ -23,7 +23,7 @@ namespace SelmeRel
 {
     public partial class HIDServerCommands : WebSocketBehavior
     {
-        static bool isWritingToBinaryFile = false;
+        bool isWritingToBinaryFile = false;
 
         public static List<Thread> pendingThreads = new List<Thread>();
 
@@ -95,8 +95,6 @@ namespace SelmeRel
             CleanupSystemAudioCapture();
             CloseRedirection();
 
-            // isWritingToBinaryFile is static, so this flag is shared by every connection, not
-            // only this one.
             if (isWritingToBinaryFile)
             {
                 Trace.WriteLine("Connection " + connectionID.ToString() + " closed with a file open for writting.");
