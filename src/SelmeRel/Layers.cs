@@ -182,7 +182,7 @@ class LayeredStream : Stream
 		layerIndex = newLayerIndex;
 		layerPos = newLayerPos;
 		stream.Seek(layers[newLayerIndex].offset + newLayerPos, SeekOrigin.Begin);
-		return newLayerPos;
+		return outputPos;
 	}
 
 
@@ -220,12 +220,12 @@ public class WavLayers : System.Collections.Generic.List<WavLayer>
 		{
 			lPos = sPos;
 			sPos += x.length;
-			if (lPos < s.offset)
+			if (sPos <= s.offset)
 			{
 				lPos = sPos;
 				continue;
 			}
-			var sec = new WavLayer(x.offset + (s.offset - lPos), s.End - lPos);
+			var sec = new WavLayer(x.offset + (s.offset - lPos), s.length);
 			var intersection = x.Intersect(sec);
 			if (intersection.length <= 0)
 				break;
