@@ -36,11 +36,6 @@ namespace SelmeRel
         private void ResumeUpload(JObject o) => throw new NotImplementedException("issue 5: ResumeUpload");
         private void AbortUpload(JObject o) => throw new NotImplementedException("issue 5: AbortUpload");
 
-        // issue 6
-        protected bool RedirectHidCommands(JObject o, string command) => false;
-        protected void SendKeys(JObject o) => throw new NotImplementedException("issue 6: SendKeys");
-        protected void ListStorageDevices(JObject o) => throw new NotImplementedException("issue 6: ListStorageDevices");
-
         // issue 7
         protected void RedirectCommands(JObject o) => throw new NotImplementedException("issue 7: RedirectCommands");
         void OnOpenClientConnection(object sender, EventArgs e) { }

@@ -30,8 +30,67 @@ namespace SelmeRel
             public byte wReserved;
         }
 
-        public static OSVERSIONINFOEX GetVersionInfo() => throw new NotImplementedException("issue 6: NativeMethods.GetVersionInfo");
+        [StructLayout(LayoutKind.Sequential)]
+        struct WTS_CLIENT_ADDRESS
+        {
+            public int AddressFamily;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 20)]
+            public byte[] Address;
+        }
 
-        public static ClientTerminal findClient(string machineName, int sessionId) => throw new NotImplementedException("issue 6: NativeMethods.findClient");
+        const int WTSClientAddress = 14;
+        const int AF_INET = 2;
+        const int AF_INET6 = 23;
+
+        [DllImport("ntdll.dll")]
+        static extern int RtlGetVersion(ref OSVERSIONINFOEX versionInfo);
+
+        [DllImport("wtsapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        static extern IntPtr WTSOpenServer(string pServerName);
+
+        [DllImport("wtsapi32.dll")]
+        static extern void WTSCloseServer(IntPtr hServer);
+
+        [DllImport("wtsapi32.dll", SetLastError = true)]
+        static extern bool WTSQuerySessionInformation(IntPtr hServer, int sessionId, int wtsInfoClass, out IntPtr ppBuffer, out int pBytesReturned);
+
+        [DllImport("wtsapi32.dll")]
+        static extern void WTSFreeMemory(IntPtr pMemory);
+
+        /// <summary>The running Windows version (RtlGetVersion is not shimmed like GetVersionEx).</summary>
+        public static OSVERSIONINFOEX GetVersionInfo()
+        {
+            OSVERSIONINFOEX info = new OSVERSIONINFOEX();
+            info.dwOSVersionInfoSize = Marshal.SizeOf(typeof(OSVERSIONINFOEX));
+            int status = RtlGetVersion(ref info);
+            if (status != 0)
+                throw new InvalidOperationException($"RtlGetVersion failed with status 0x{status:X8}");
+            return info;
+        }
+
+        /// <summary>The client address of a session on machineName; null when it has none.</summary>
+        public static ClientTerminal findClient(string machineName, int sessionId)
+        {
+            IntPtr server = WTSOpenServer(machineName);
+            IntPtr buffer = IntPtr.Zero;
+            try
+            {
+                if (!WTSQuerySessionInformation(server, sessionId, WTSClientAddress, out buffer, out int bytes) || buffer == IntPtr.Zero)
+                    return null;
+                var client = (WTS_CLIENT_ADDRESS)Marshal.PtrToStructure(buffer, typeof(WTS_CLIENT_ADDRESS));
+                // The address bytes start at offset 2 of Address.
+                int length = client.AddressFamily == AF_INET ? 4 : client.AddressFamily == AF_INET6 ? 16 : 0;
+                if (length == 0)
+                    return null;
+                byte[] address = new byte[length];
+                Array.Copy(client.Address, 2, address, 0, length);
+                return new ClientTerminal { address = new IPAddress(address) };
+            }
+            finally
+            {
+                if (buffer != IntPtr.Zero) WTSFreeMemory(buffer);
+                WTSCloseServer(server);
+            }
+        }
     }
 }

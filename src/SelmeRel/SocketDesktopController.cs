@@ -39,7 +39,7 @@ namespace SelmeRel
                     if (!e.IsBinary)
                     {
                         Trace.WriteLine($"{DateTime.Now} Invoking command {e.Data} locally");
-                        _localHidServerCommands.HandleText(e.Data);
+                        ControllerClient_OnMessage(sender, e);
                     }
                 };
 
@@ -81,7 +81,7 @@ namespace SelmeRel
             _controllerClient.Send($"{response}");
         }
 
-        void ControllerClient_OnMessage(object sender, MessageEventArgs e)
+        static void ControllerClient_OnMessage(object sender, MessageEventArgs e)
         {
             if (!e.IsText)
             {
