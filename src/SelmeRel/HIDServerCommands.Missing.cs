@@ -10,28 +10,6 @@ namespace SelmeRel
     // moves its members out of here into their own file.
     public partial class HIDServerCommands : WebSocketBehavior
     {
-        // issue 4
-        private class StartParams
-        {
-            public int SampleRate;
-            public int Channels;
-            public string Format;
-            public string Destination;
-            public float LoopbackGain;
-            public float MicGain;
-            public string FileFormat;
-            public string FileName;
-            public string FilePath;
-            public bool Overwrite;
-        }
-
-        private sealed partial class WebSocketBinaryStream : Stream
-        {
-            public override void Write(byte[] buffer, int offset, int count) => throw new NotImplementedException("issue 4");
-            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-            public override void SetLength(long value) => throw new NotSupportedException();
-        }
-
         // issue 5
         private void ResumeUpload(JObject o) => throw new NotImplementedException("issue 5: ResumeUpload");
         private void AbortUpload(JObject o) => throw new NotImplementedException("issue 5: AbortUpload");
