@@ -106,7 +106,7 @@ namespace SelmeRel
             m_WaveHeaderChunk = new WaveHeader();
             m_WaveFormatChunk = new WaveFormatChunk(sampleRate, channels);
 
-            WriteHeaders(m_wavStream, m_WaveHeaderChunk, m_WaveFormatChunk);
+            WriteHeaders(m_wavStream, m_WaveHeaderChunk, m_WaveFormatChunk, WavHeaderConstants.HeaderTotalBytes + dwDataEstimated);
         }
 
         public void Write(byte[] x, int start, int count)
@@ -126,16 +126,14 @@ namespace SelmeRel
                 // Rewinding and writing the same 44 bytes again overwrites the header in place and
                 // leaves the samples untouched, so the stream must be seekable here.
                 m_wavStream.Seek(0, SeekOrigin.Begin);
-                WriteHeaders(m_wavStream, m_WaveHeaderChunk, m_WaveFormatChunk);
+                WriteHeaders(m_wavStream, m_WaveHeaderChunk, m_WaveFormatChunk, (uint)m_wavStream.Length);
             }
         }
 
-        static void WriteHeaders(Stream fs, WaveHeader header, WaveFormatChunk format)
+        static void WriteHeaders(Stream fs, WaveHeader header, WaveFormatChunk format, uint fsLength)
         {
-            var fsLength = (uint)fs.Length;
-            // Both sizes come from the stream's current length, so they are only right once every
-            // sample is written. Called from the constructor they are 0, because the stream holds
-            // only the header it is about to write.
+            // Both sizes come from the file length passed in: the constructor passes the header
+            // plus the estimated data, Finish the stream's length once every sample is written.
             header.dwFileLength = (uint)(fsLength >= 8 ? (fsLength - 8) : 0);
             // The data size is the RIFF size minus the 36 header bytes after it (4 "WAVE" + 24 fmt
             // chunk + 8 data chunk header). For example, a 1044-byte file gives a RIFF size of

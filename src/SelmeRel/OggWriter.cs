@@ -82,6 +82,10 @@ namespace SelmeRel
             lock (_writeLock)
             {
                 _processingState.WriteEndOfStream();
+                // The packets the end of stream releases (the last audio and the end-of-stream
+                // packet) go into the Ogg stream before the last pages are flushed.
+                while (!_oggStream.Finished && _processingState.PacketOut(out var packet))
+                    _oggStream.PacketIn(packet);
                 FlushPages(_oggStream, _output, force: true);
             }
         }
