@@ -121,12 +121,15 @@ namespace Concentus.Oggfile
             FlushPages(true);
         }
 
+        // One write per page, so an output that frames each write (the WebSocket) gets whole pages.
         private void FlushPages(bool force)
         {
             while (_ogg.PageOut(out OggPage page, force))
             {
-                _output.Write(page.Header, 0, page.Header.Length);
-                _output.Write(page.Body, 0, page.Body.Length);
+                byte[] bytes = new byte[page.Header.Length + page.Body.Length];
+                Buffer.BlockCopy(page.Header, 0, bytes, 0, page.Header.Length);
+                Buffer.BlockCopy(page.Body, 0, bytes, page.Header.Length, page.Body.Length);
+                _output.Write(bytes, 0, bytes.Length);
             }
         }
     }
