@@ -68,6 +68,7 @@ namespace SelmeRel
 
         protected virtual void OnCloseChannel()
         {
+            OnClose(null);
             if (HIDRepeaterManager.repeaters.Contains(this)) {
                 HIDRepeaterManager.repeaters.Remove(this);
             }

@@ -843,7 +843,7 @@ namespace SelmeRel
 			}
 			else
 			{
-				Trace.WriteLine($"{WebSocketDiagnostics.Timestamp()} Could not connect to {connectionToClientTerminal.Url}" + " for command redirection as " + origin + " " + WebSocketDiagnostics.Describe(closed));
+				Trace.WriteLine($"{WebSocketDiagnostics.Timestamp()} Could not connect to {url}" + " for command redirection as " + origin + " " + WebSocketDiagnostics.Describe(closed));
 			}
 			return closed;
 		}

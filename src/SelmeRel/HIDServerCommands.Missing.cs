@@ -41,14 +41,6 @@ namespace SelmeRel
         protected void SendKeys(JObject o) => throw new NotImplementedException("issue 6: SendKeys");
         protected void ListStorageDevices(JObject o) => throw new NotImplementedException("issue 6: ListStorageDevices");
 
-        // issue 7
-        protected void RedirectCommands(JObject o) => throw new NotImplementedException("issue 7: RedirectCommands");
-        void OnOpenClientConnection(object sender, EventArgs e) { }
-        void OnClientConnectionError(object sender, WebSocketSharp.ErrorEventArgs e) { }
-        void OnClientConnectionClose(object sender, CloseEventArgs e) { }
-        void OnMessageFromClientConnection(object sender, MessageEventArgs e) { }
-        void CloseRedirection() { }
-
         // issue 8
         protected void GetNumSpMikeDevices(JObject o) => throw new NotImplementedException("issue 8");
         protected void SetLEDStateForDevice(JObject o) => throw new NotImplementedException("issue 8");

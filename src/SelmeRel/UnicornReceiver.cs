@@ -166,8 +166,9 @@ namespace SelmeRel
                     {
                         o["Session-User"] = Environment.UserName;
                         o["Session-ID"] = System.Diagnostics.Process.GetCurrentProcess().SessionId;
+                        serverResponse = o.ToString();
+                        identified = true;
                     }
-                    identified = true;
                 }
                 OnMessageFromChannel(serverResponse);
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using SelmeRel;
 
@@ -10,6 +11,7 @@ namespace CyteRaVirtualChannels
     public class VirtualChannelBridge
     {
         readonly HIDServerCommands service;
+        SocketRemoteReceiver receiver = null;
 
         public VirtualChannelBridge(HIDServerCommands service)
         {
@@ -18,22 +20,34 @@ namespace CyteRaVirtualChannels
 
         public int countMatchingReceivers()
         {
-            throw new NotImplementedException("issue 7: VirtualChannelBridge");
+            lock (SocketRemoteReceiver.receivers)
+                return SocketRemoteReceiver.receivers.Count(r => r.sessionId == service.clientSessionId);
         }
 
         public void ConnectToReceiver()
         {
-            throw new NotImplementedException("issue 7: VirtualChannelBridge");
+            lock (SocketRemoteReceiver.receivers)
+                receiver = SocketRemoteReceiver.receivers.FirstOrDefault(r => r.sessionId == service.clientSessionId);
+            receiver?.OpenChannel(service.ID);
         }
 
         public bool CanSend()
         {
-            throw new NotImplementedException("issue 7: VirtualChannelBridge");
+            return receiver != null && receiver.IsChannelOpen(service.ID);
         }
 
         public bool SendCommand(JObject o)
         {
-            throw new NotImplementedException("issue 7: VirtualChannelBridge");
+            if (!CanSend())
+                return false;
+            receiver.SendPacket(service.ID, o);
+            return true;
+        }
+
+        public void Close()
+        {
+            receiver?.CloseChannel(service.ID);
+            receiver = null;
         }
     }
 }
