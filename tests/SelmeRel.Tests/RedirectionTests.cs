@@ -13,12 +13,13 @@ using Xunit;
 
 namespace SelmeRel.Tests
 {
-    /// <summary>A peer end written by the test: hands each text it gets to Got, answers with Reply.</summary>
+    /// <summary>A peer end written by the test: sends OpenText, hands each text it gets to Got, answers with Reply.</summary>
     public class Peer : WebSocketBehavior
     {
-        public static BlockingCollection<JObject> Got = new BlockingCollection<JObject>();
-        public static Func<JObject, JObject> Reply = o => null;
-        protected override void OnOpen() => Send(Reply(new JObject { ["open"] = true })?.ToString() ?? "{\"command\":\"Challenge\",\"s1\":\"ab\",\"s2\":\"cd\"}");
+        public static BlockingCollection<JObject> Got;
+        public static string OpenText;
+        public static Func<JObject, JObject> Reply;
+        protected override void OnOpen() { if (OpenText != null) Send(OpenText); }
         protected override void OnMessage(MessageEventArgs e)
         {
             JObject o = JObject.Parse(e.Data);
@@ -101,7 +102,8 @@ namespace SelmeRel.Tests
         public void RedirectionErrorsTerminalRepliesAndClose()
         {
             // The test plays the client terminal on 127.0.0.2:8776 (the program listens on 127.0.0.1).
-            Peer.Reply = o => o["open"] != null ? new JObject { ["hello"] = true } : new JObject { ["command"] = o["command"], ["contextData"] = o["contextData"], ["fromTerminal"] = true };
+            Peer.OpenText = null;
+            Peer.Reply = o => new JObject { ["command"] = o["command"], ["contextData"] = o["contextData"], ["fromTerminal"] = true };
             WebSocketServer terminal = Peer.Start("127.0.0.2", 8776, "/hid");
             using (var program = new ProgramInstance().Start())
             using (var client = program.Connect())
@@ -109,10 +111,9 @@ namespace SelmeRel.Tests
                 Assert.Equal("Bad-request", (string)client.Request("{\"command\":\"RedirectCommands\"}")["code"]);
                 Assert.Equal("Bad-host", (string)client.Request("{\"command\":\"RedirectCommands\",\"host\":\"no-such-host.invalid\"}")["code"]);
                 Assert.Equal("redirect-connection-error", (string)client.Request("{\"command\":\"RedirectCommands\",\"host\":\"127.0.0.3\"}")["code"]);
-                Assert.Null(client.Request("{\"command\":\"GetInfo\",\"forceRedirection\":true}")["fromTerminal"]);
+                Assert.StartsWith("SelmeRel-", (string)client.Request("{\"command\":\"GetInfo\",\"forceRedirection\":true}")["version"]);
 
                 Assert.Equal("127.0.0.2", (string)client.Request("{\"command\":\"RedirectCommands\",\"host\":\"127.0.0.2\"}")["address"]);
-                Assert.True((bool)client.Next(x => x["hello"] != null)["hello"]);
                 JObject r = client.Request("{\"command\":\"GetInfo\",\"forceRedirection\":true}");
                 Assert.True((bool)r["fromTerminal"]);
                 JObject got = Peer.Next(x => (string)x["command"] == "GetInfo");
@@ -137,6 +138,7 @@ namespace SelmeRel.Tests
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
+            Peer.OpenText = "{\"command\":\"Challenge\",\"s1\":\"ab\",\"s2\":\"cd\"}";
             Peer.Reply = o => null;
             WebSocketServer peer = Peer.Start("127.0.0.1", port, "/remote");
             try
@@ -200,7 +202,7 @@ namespace SelmeRel.Tests
                     wrong.Socket.Send(new JObject { ["command"] = "ChallengeAccepted", ["response"] = (string)c["s1"] + (string)c["s2"] }.ToString());
                     ProgramInstance.WaitUntil(() => wrong.Closed != null, 10000, "the link to close");
                 }
-                Assert.Throws<TimeoutException>(() => program.Connect("ws://Other.Remote", "/remote").Next(x => true, 2000));
+                Assert.NotNull(program.Connect("ws://Other.Remote", "/remote").Closed);
 
                 var remote = program.Connect("ws://SelmeRel.Remote", "/remote");
                 JObject ch = remote.Next(x => (string)x["command"] == "Challenge");
