@@ -124,7 +124,7 @@ namespace SelmeRel.Tests
 
                 // The terminal goes away: commands run locally again.
                 terminal.Stop();
-                ProgramInstance.WaitUntil(() => program.Log().Contains("client terminal link closed"), 10000, "the link to close");
+                ProgramInstance.WaitUntil(() => Count(program, "client terminal link closed") == 2, 10000, "the link to close");
                 r = client.Request("{\"command\":\"GetInfo\",\"forceRedirection\":true}");
                 Assert.Null(r["fromTerminal"]);
                 Assert.StartsWith("SelmeRel-", (string)r["version"]);
