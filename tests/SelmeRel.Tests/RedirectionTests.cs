@@ -13,53 +13,53 @@ using Xunit;
 
 namespace SelmeRel.Tests
 {
-    /// <summary>A peer end written by the test: sends OpenText, hands each text it gets to Got, answers with Reply.</summary>
-    public class Peer : WebSocketBehavior
-    {
-        public static BlockingCollection<JObject> Got;
-        public static string OpenText;
-        public static Func<JObject, JObject> Reply;
-        protected override void OnOpen() { if (OpenText != null) Send(OpenText); }
-        protected override void OnMessage(MessageEventArgs e)
-        {
-            JObject o = JObject.Parse(e.Data);
-            Got.Add(o);
-            JObject r = Reply(o);
-            if (r == null) return;
-            Send(r.ToString());
-            Send(new byte[] { 1, 2, 3 });
-        }
-        public static WebSocketServer Start(string ip, int port, string path)
-        {
-            Got = new BlockingCollection<JObject>();
-            var server = new WebSocketServer(IPAddress.Loopback, port);
-            // websocket-sharp takes only 127.0.0.1 of 127.0.0.0/8 as local: its listener is set here.
-            typeof(WebSocketServer).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(server, new TcpListener(IPAddress.Parse(ip), port));
-            server.AddWebSocketService<Peer>(path);
-            server.Start();
-            return server;
-        }
-        public static JObject Next(Func<JObject, bool> match)
-        {
-            while (true)
-            {
-                Assert.True(Got.TryTake(out JObject o, 10000), "no message at the peer");
-                if (match(o)) return o;
-            }
-        }
-    }
-
-    class LinkRepeater : HIDRepeater
-    {
-        public ConcurrentQueue<string> Sent = new ConcurrentQueue<string>();
-        public override void OpenConnection() { }
-        public override void SendOverChannel(string s) => Sent.Enqueue(s);
-        public void Feed(string s) => ProcessMessage(s);
-        public void LinkClosed() => OnCloseChannel();
-    }
-
     public class RedirectionTests
     {
+        /// <summary>A peer end written by the test: sends OpenText, hands each text it gets to Got, answers with Reply.</summary>
+        public class Peer : WebSocketBehavior
+        {
+            public static BlockingCollection<JObject> Got;
+            public static string OpenText;
+            public static Func<JObject, JObject> Reply;
+            protected override void OnOpen() { if (OpenText != null) Send(OpenText); }
+            protected override void OnMessage(MessageEventArgs e)
+            {
+                JObject o = JObject.Parse(e.Data);
+                Got.Add(o);
+                JObject r = Reply(o);
+                if (r == null) return;
+                Send(r.ToString());
+                Send(new byte[] { 1, 2, 3 });
+            }
+            public static WebSocketServer Start(string ip, int port, string path)
+            {
+                Got = new BlockingCollection<JObject>();
+                var server = new WebSocketServer(IPAddress.Loopback, port);
+                // websocket-sharp takes only 127.0.0.1 of 127.0.0.0/8 as local: its listener is set here.
+                typeof(WebSocketServer).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(server, new TcpListener(IPAddress.Parse(ip), port));
+                server.AddWebSocketService<Peer>(path);
+                server.Start();
+                return server;
+            }
+            public static JObject Next(Func<JObject, bool> match)
+            {
+                while (true)
+                {
+                    Assert.True(Got.TryTake(out JObject o, 10000), "no message at the peer");
+                    if (match(o)) return o;
+                }
+            }
+        }
+
+        class LinkRepeater : HIDRepeater
+        {
+            public ConcurrentQueue<string> Sent = new ConcurrentQueue<string>();
+            public override void OpenConnection() { }
+            public override void SendOverChannel(string s) => Sent.Enqueue(s);
+            public void Feed(string s) => ProcessMessage(s);
+            public void LinkClosed() => OnCloseChannel();
+        }
+
         static int Count(ProgramInstance p, string s) => Regex.Matches(p.Log(), Regex.Escape(s)).Count;
 
         [Fact]
