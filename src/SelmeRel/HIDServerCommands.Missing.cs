@@ -13,13 +13,5 @@ namespace SelmeRel
         // issue 5
         private void ResumeUpload(JObject o) => throw new NotImplementedException("issue 5: ResumeUpload");
         private void AbortUpload(JObject o) => throw new NotImplementedException("issue 5: AbortUpload");
-
-        // issue 7
-        protected void RedirectCommands(JObject o) => throw new NotImplementedException("issue 7: RedirectCommands");
-        void OnOpenClientConnection(object sender, EventArgs e) { }
-        void OnClientConnectionError(object sender, WebSocketSharp.ErrorEventArgs e) { }
-        void OnClientConnectionClose(object sender, CloseEventArgs e) { }
-        void OnMessageFromClientConnection(object sender, MessageEventArgs e) { }
-        void CloseRedirection() { }
     }
 }
