@@ -837,5 +837,89 @@ namespace SelmeRel
 
             Send(response, o);
         }
+
+        private void ResumeUpload(JObject o)
+        {
+            JObject response = new JObject()
+            {
+                { "command", "ResumeUpload" },
+                { "INSTALLATION_GUID", Program.InstallationGUID }
+            };
+
+
+            if (!o.ContainsKey(DestinationFile))
+            {
+                response["status"] = "error";
+                response["code"] = "Bad-request";
+                response["message"] = "UploadFile request does not specify the file path/name.";
+                Send(response, o);
+                return;
+            }
+
+
+            response[DestinationFile] = o[DestinationFile];
+            if (o[DestinationFile].Type != JTokenType.String)
+            {
+                response["status"] = "error";
+                response["code"] = "Bad-request";
+                response["message"] = $"UploadFile command with file field as {o[DestinationFile].Type.ToString()}, string was expected.";
+                Send(response, o);
+                return;
+            }
+
+            if (UploadWorker.Resume((string)o[DestinationFile]))
+            {
+                response["status"] = "success";
+            }
+            else
+            {
+                response["status"] = "error";
+                response["message"] = "The specified worker is not active";
+            }
+
+            Send(response, o);
+        }
+
+        private void AbortUpload(JObject o)
+        {
+            JObject response = new JObject()
+            {
+                { "command", "AbortUpload" },
+                { "INSTALLATION_GUID", Program.InstallationGUID }
+            };
+
+
+            if (!o.ContainsKey(DestinationFile))
+            {
+                response["status"] = "error";
+                response["code"] = "Bad-request";
+                response["message"] = "UploadFile request does not specify the file path/name.";
+                Send(response, o);
+                return;
+            }
+
+
+            response[DestinationFile] = o[DestinationFile];
+            if (o[DestinationFile].Type != JTokenType.String)
+            {
+                response["status"] = "error";
+                response["code"] = "Bad-request";
+                response["message"] = $"UploadFile command with file field as {o[DestinationFile].Type.ToString()}, string was expected.";
+                Send(response, o);
+                return;
+            }
+
+            if (UploadWorker.Abort((string)o[DestinationFile]))
+            {
+                response["status"] = "success";
+            }
+            else
+            {
+                response["status"] = "error";
+                response["message"] = "The specified worker is not active";
+            }
+
+            Send(response, o);
+        }
     }
 }

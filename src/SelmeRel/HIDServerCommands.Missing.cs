@@ -32,10 +32,6 @@ namespace SelmeRel
             public override void SetLength(long value) => throw new NotSupportedException();
         }
 
-        // issue 5
-        private void ResumeUpload(JObject o) => throw new NotImplementedException("issue 5: ResumeUpload");
-        private void AbortUpload(JObject o) => throw new NotImplementedException("issue 5: AbortUpload");
-
         // issue 6
         protected bool RedirectHidCommands(JObject o, string command) => false;
         protected void SendKeys(JObject o) => throw new NotImplementedException("issue 6: SendKeys");
