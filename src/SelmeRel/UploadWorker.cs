@@ -486,8 +486,8 @@ namespace SelmeRel
                         if ((int)resp.StatusCode < 300)
                         {
                             o = new JObject() { ["status"] = "done", ["message"] = "Status is " + resp.StatusCode.ToString() + ":" + resp.StatusDescription, ["file"] = Alias };
-                            this.Report(o);
                             Status = UploadStatus.FINISHED;
+                            this.Report(o);
                         }
 
                     } // END HTTPWebRequest.GetResponse
