@@ -115,7 +115,7 @@ namespace SelmeRel.Tests
                     ["chunkSize"] = 40000, ["headers"] = new JObject { ["X-Token"] = "abc", ["Content-Type"] = "application/octet-stream" }
                 });
                 Assert.Equal("starting", (string)r["status"]);
-                var remaining = new[] { 60000L, 20000L, 0L }.Select(n => (long)Report(client, "progress")["remainingBytes"]).ToArray();
+                var remaining = Enumerable.Range(0, 3).Select(n => (long)Report(client, "progress")["remainingBytes"]).ToArray();
                 Assert.Equal(new[] { 60000L, 20000L, 0L }, remaining);
                 Report(client, "uploaded");
                 JObject done = Report(client, "done");
@@ -128,8 +128,8 @@ namespace SelmeRel.Tests
                 Assert.True(File.Exists(marker + "STARTED") && File.Exists(marker + "FINISHED"));
                 ProgramInstance.WaitUntil(() => { try { return File.ReadAllText(marker + "REPORT.txt").Contains("stored"); } catch (IOException) { return false; } }, 10000, "the report log");
 
-                JObject status = CheckStatus(client, "up.bin");
-                Assert.False((bool)status["hasActiveWorker"]);
+                JObject status = null;
+                ProgramInstance.WaitUntil(() => !(bool)(status = CheckStatus(client, "up.bin"))["hasActiveWorker"], 10000, "the worker to end");
                 Assert.Equal(DateTimeKind.Utc, ((DateTime)status["finished"]).Kind);
                 Assert.True(Math.Abs((DateTime.UtcNow - (DateTime)status["started"]).TotalMinutes) < 5);
 
