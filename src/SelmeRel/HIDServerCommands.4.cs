@@ -798,93 +798,27 @@ namespace SelmeRel
 
         private void PauseUpload(JObject o)
         {
-            JObject response = new JObject()
-            {
-                { "command", "PauseUpload" },
-                { "INSTALLATION_GUID", Program.InstallationGUID }
-            };
-
-
-            if (!o.ContainsKey(DestinationFile))
-            {
-                response["status"] = "error";
-                response["code"] = "Bad-request";
-                response["message"] = "UploadFile request does not specify the file path/name.";
-                Send(response, o);
-                return;
-            }
-
-
-            response[DestinationFile] = o[DestinationFile];
-            if (o[DestinationFile].Type != JTokenType.String)
-            {
-                response["status"] = "error";
-                response["code"] = "Bad-request";
-                response["message"] = $"UploadFile command with file field as {o[DestinationFile].Type.ToString()}, string was expected.";
-                Send(response, o);
-                return;
-            }
-
-            if (UploadWorker.Pause((string)o[DestinationFile]))
-            {
-                response["status"] = "success";
-            }
-            else
-            {
-                response["status"] = "error";
-                response["message"] = "The specified worker is not active";
-            }
-
-            Send(response, o);
+            ControlUpload(o, "PauseUpload", UploadWorker.Pause);
         }
 
         private void ResumeUpload(JObject o)
         {
-            JObject response = new JObject()
-            {
-                { "command", "ResumeUpload" },
-                { "INSTALLATION_GUID", Program.InstallationGUID }
-            };
-
-
-            if (!o.ContainsKey(DestinationFile))
-            {
-                response["status"] = "error";
-                response["code"] = "Bad-request";
-                response["message"] = "UploadFile request does not specify the file path/name.";
-                Send(response, o);
-                return;
-            }
-
-
-            response[DestinationFile] = o[DestinationFile];
-            if (o[DestinationFile].Type != JTokenType.String)
-            {
-                response["status"] = "error";
-                response["code"] = "Bad-request";
-                response["message"] = $"UploadFile command with file field as {o[DestinationFile].Type.ToString()}, string was expected.";
-                Send(response, o);
-                return;
-            }
-
-            if (UploadWorker.Resume((string)o[DestinationFile]))
-            {
-                response["status"] = "success";
-            }
-            else
-            {
-                response["status"] = "error";
-                response["message"] = "The specified worker is not active";
-            }
-
-            Send(response, o);
+            ControlUpload(o, "ResumeUpload", UploadWorker.Resume);
         }
 
         private void AbortUpload(JObject o)
         {
+            ControlUpload(o, "AbortUpload", UploadWorker.Abort);
+        }
+
+        /// <summary>
+        /// Pause, Resume and Abort of the upload worker of the file named in the request.
+        /// </summary>
+        private void ControlUpload(JObject o, string command, Func<string, bool> control)
+        {
             JObject response = new JObject()
             {
-                { "command", "AbortUpload" },
+                { "command", command },
                 { "INSTALLATION_GUID", Program.InstallationGUID }
             };
 
@@ -909,7 +843,7 @@ namespace SelmeRel
                 return;
             }
 
-            if (UploadWorker.Abort((string)o[DestinationFile]))
+            if (control((string)o[DestinationFile]))
             {
                 response["status"] = "success";
             }
