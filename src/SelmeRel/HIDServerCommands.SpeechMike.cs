@@ -36,13 +36,9 @@ namespace SelmeRel
         /// </summary>
         private int GetSpMikeDevice(JObject o, JObject r)
         {
-            if (_SpMikeCtrl == null)
-            {
-                r["status"] = "error";
-                r["code"] = "Inopportune";
-                r["message"] = "The SpeechMike control is not ready yet";
-            }
-            else if (o["device"] == null || o["device"].Type != JTokenType.Integer)
+            if (SpMikeNotReady(o, r))
+                return -1;
+            if (o["device"] == null || o["device"].Type != JTokenType.Integer)
             {
                 r["status"] = "error";
                 r["code"] = "Bad-request";
@@ -63,17 +59,23 @@ namespace SelmeRel
             return -1;
         }
 
+        /// <summary>Until the background control is ready, the request is answered with an error.</summary>
+        private bool SpMikeNotReady(JObject o, JObject r)
+        {
+            if (_SpMikeCtrl != null)
+                return false;
+            r["status"] = "error";
+            r["code"] = "Inopportune";
+            r["message"] = "The SpeechMike control is not ready yet";
+            Send(r, o);
+            return true;
+        }
+
         protected void GetNumSpMikeDevices(JObject o)
         {
             JObject r = new JObject { ["command"] = "GetNumSpMikeDevices" };
-            if (_SpMikeCtrl == null)
-            {
-                r["status"] = "error";
-                r["code"] = "Inopportune";
-                r["message"] = "The SpeechMike control is not ready yet";
-                Send(r, o);
+            if (SpMikeNotReady(o, r))
                 return;
-            }
             r["status"] = "success";
             r["count"] = _SpMikeCtrl.GetNumDevices();
             Send(r, o);
