@@ -22,7 +22,8 @@ namespace SelmeRel.Tests
         public const int Port = 8776;
         public string Root { get; }
         public string AppDir { get; }
-        public string ProfileDir => Path.Combine(Root, "home", "T-Pro Device Controller");
+        /// <summary>The profile folder that the program makes in its HOME (its one folder there not hidden).</summary>
+        public string ProfileDir => Directory.GetDirectories(Path.Combine(Root, "home")).SingleOrDefault(d => !Path.GetFileName(d).StartsWith("."));
         public string StorageDir => Path.Combine(ProfileDir, "storage");
         public Process Process { get; private set; }
 
@@ -91,8 +92,8 @@ namespace SelmeRel.Tests
 
         public string Log()
         {
-            string dir = Path.Combine(ProfileDir, "Debug");
-            if (!Directory.Exists(dir))
+            string dir = ProfileDir == null ? null : Path.Combine(ProfileDir, "Debug");
+            if (dir == null || !Directory.Exists(dir))
                 return "";
             return string.Join("\n", Directory.GetFiles(dir, "*.log").Select(f =>
             {
