@@ -350,6 +350,11 @@ namespace SelmeRel
         protected void DispatchCommand(JObject o, String command)
         {
             Trace.WriteLine(DateTime.Now.ToString() + " executing command " + command);
+            if (!CommandHandlerDict.ContainsKey(command))
+            {
+                InvokeCommand(o, command);
+                return;
+            }
             if (Redirect(o, command))
                 return;
             if (RedirectHidCommands(o, command))
@@ -651,6 +656,7 @@ namespace SelmeRel
             }
             catch (Exception e)
             {
+                connectionsToHID.Remove(kvp);
                 JObject ero = new JObject
                 {
                     ["command"] = "ConnectToHIDDevice",
@@ -693,6 +699,7 @@ namespace SelmeRel
                 deviceInfo.ProductID = (ushort)device["ProductID"];
                 deviceInfo.VersionNumber = (uint)device["VersionNumber"];
                 Program.frm.DisconnectFromDevice(this, handle, deviceInfo);
+                connectionsToHID.Remove(new KeyValuePair<IntPtr, RawInput.Win32.DeviceInfoHID>(handle, deviceInfo));
 
                 rsp["command"] = "DisconnectFromHIDDevice";
                 rsp["device"] = device;

@@ -491,7 +491,7 @@ namespace SelmeRel
 		/// <param name="o"></param>
 		private void SetWindowShape(JObject o) {
 			JObject ret = new JObject();
-			ret["command"] = "AlwaysOnTop";
+			ret["command"] = "SetWindowShape";
 
 			if(o.ContainsKey("title")) {
 				if(o["title"].Type != JTokenType.String) {
@@ -533,6 +533,7 @@ namespace SelmeRel
 				ret["status"] = "error";
 				ret["message"] = "System error, null window handle retrieved";
 				ret["title"] = titleText;
+				Send(ret, o);
 				return;
 			}
 
@@ -606,6 +607,8 @@ namespace SelmeRel
 			SetWindowRgn(foundHWND, _hRgn, true);
 				
 			destroyRgn(userRGN);
+			ret["status"] = "done";
+			Send(ret, o);
 		}
 		private Boolean checkRegion(JObject o) {
 			JObject ret = new JObject();

@@ -49,6 +49,10 @@ namespace SelmeRel.Tests
                 Assert.StartsWith("unhandled exception", (string)r["message"]);
                 r = client.Request("{\"command\":\"AlwaysOnTop\",\"title\":\"x\",\"enable\":true}");
                 Assert.Equal("desktop-controller-error", (string)r["code"]);
+
+                // An unknown name gets InvokeCommand's reply, not an exception.
+                r = client.Request("{\"command\":\"NoSuchCommand\"}");
+                Assert.Equal("Command \"NoSuchCommand\", unrecognized", (string)r["message"]);
                 Assert.True(client.IsOpen);
             }
         }
@@ -93,6 +97,10 @@ namespace SelmeRel.Tests
                     FakeGateway.Link.SendText("{\"command\":\"SwitchToWindow\",\"connectionID\":43}");
                     Assert.True(FakeGateway.Replies.TryTake(out r, 20000), "no reply on the controller link");
                     Assert.Equal(43, (int)r["connectionID"]);
+                    Assert.Equal("Missing title field", (string)r["message"]);
+                    FakeGateway.Link.SendText("{\"command\":\"SetWindowShape\",\"connectionID\":44}");
+                    Assert.True(FakeGateway.Replies.TryTake(out r, 20000), "no reply on the controller link");
+                    Assert.Equal("SetWindowShape", (string)r["command"]);
                     Assert.Equal("Missing title field", (string)r["message"]);
                 }
             }
