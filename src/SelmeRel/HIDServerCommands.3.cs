@@ -104,9 +104,8 @@ namespace SelmeRel
                     return;
                 }
 
-                // OpenWrite does not truncate. In "w" mode an existing file is written from
-                // position 0, and any longer old content stays past the new data.
-                if (System.IO.File.Exists(realFile))
+                // In "a" mode an existing file is opened as it is; in "w" mode it is written anew.
+                if (System.IO.File.Exists(realFile) && fileMode == "a")
                 {
                     binaryFileWriteStream = System.IO.File.OpenWrite(realFile);
                 }
@@ -190,13 +189,14 @@ namespace SelmeRel
             JObject r = new JObject();
 
             // This error is sent but does not return, so the file is still closed, leaving the
-            // current layer's header tagged TAIL.
+            // current layer's header tagged TAIL; the layer ends with the file.
             if (hasLayerInProgress)
             {
                 r["status"] = "error";
                 r["code"] = "Inopportune";
                 r["message"] = "FinalizeDataLayer supposed to be requested before StopWritingToFile";
                 Send(r, o);
+                hasLayerInProgress = false;
             }
 
             if (isWritingToBinaryFile)

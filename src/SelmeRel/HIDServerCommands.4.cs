@@ -145,7 +145,11 @@ namespace SelmeRel
                     {
                         JArray recLayers = ParseStreamRecoringLayers(o, binaryFileReadStream);
 
-                        if (recLayers == null) return;
+                        if (recLayers == null)
+                        {
+                            binaryFileReadStream.Close();
+                            return;
+                        }
                         if (recLayers.Count == 0)
                         {
                             binaryFileReadStream.Close();

@@ -114,6 +114,46 @@ namespace SelmeRel.Tests
         }
 
         [Fact]
+        public void StopWithLayerOpenFailedPlaybackReadAndRewriteLeaveNothingBehind()
+        {
+            using (var c = program.Connect())
+            {
+                // The layer left open at stop ends with its file; the next file takes its own layers.
+                Ok(c, "{command:'StartWritingToFile',file:'open.bin',mode:'w'}", "ready");
+                Layer(c, 0, "insert", "abc", finalize: false);
+                Assert.Equal("Inopportune", (string)c.Request("{command:'StopWritingToFile'}")["code"]);
+                c.Next(x => (string)x["status"] == "done");
+                Ok(c, "{command:'StartWritingToFile',file:'second.bin',mode:'w'}", "ready");
+                Layer(c, 0, "insert", "ABCDEF");
+                Ok(c, "{command:'StopWritingToFile'}", "done");
+                Assert.Equal(new[] { "ABCDEF" }, Read(c, "{command:'StartReadingFromFile',file:'second.bin',layers:'playback'}"));
+                Assert.Equal("TAIL", (string)Ok(c, "{command:'ExtractRecordingLayers',file:'open.bin',recoverFile:false}", "success")["recordingLayers"][0]["type"]);
+
+                // A playback read of a file without layers closes the file again.
+                Ok(c, "{command:'StartWritingToFile',file:'raw16.bin',mode:'w'}", "ready");
+                Write(c, "0123456789ABCDEF");
+                Ok(c, "{command:'StopWritingToFile'}", "done");
+                Assert.Equal("Corrupted", (string)c.Request("{command:'StartReadingFromFile',file:'raw16.bin',layers:'playback'}")["code"]);
+                using (var other = program.Connect())
+                {
+                    Assert.Equal(new[] { "0123456789ABCDEF" }, Read(other, "{command:'StartReadingFromFile',file:'raw16.bin'}"));
+                    Assert.Equal("Corrupted", (string)other.Request("{command:'ExtractRecordingLayers',file:'raw16.bin'}")["code"]);
+                    Ok(other, "{command:'StartWritingToFile',file:'raw16.bin',mode:'a'}", "ready");
+                    Ok(other, "{command:'StopWritingToFile'}", "done");
+                }
+
+                // Mode "w" writes a file anew: a 3-layer take over a 5-layer one keeps only its own.
+                foreach (int layers in new[] { 5, 3 })
+                {
+                    Ok(c, "{command:'StartWritingToFile',file:'take.bin',mode:'w'}", "ready");
+                    for (int i = 0; i < layers; i++) Layer(c, 0, "insert", "abcd");
+                    Ok(c, "{command:'StopWritingToFile'}", "done");
+                }
+                Assert.Equal(3, Ok(c, "{command:'ExtractRecordingLayers',file:'take.bin'}", "success")["recordingLayers"].Count());
+            }
+        }
+
+        [Fact]
         public void ReadsOffsetLengthInChunksAndGivenLayers()
         {
             using (var c = program.Connect())
