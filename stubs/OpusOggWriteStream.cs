@@ -80,19 +80,19 @@ namespace Concentus.Oggfile
             }
         }
 
-        /// <summary>Encodes the last partial frame (zero padded) and ends the stream.</summary>
+        /// <summary>Encodes the last partial frame, zero padded to cover the pre-skip, and ends the stream.</summary>
         public void Finish()
         {
             if (_finished) return;
             _finished = true;
-            if (_frameFill > 0 || _pending == null)
+            // The last granule position marks where the real samples end, so the decoder trims
+            // the padding of the last frame.
+            long end = _preSkip + _samplesIn / _encoder.NumChannels * _granuleScale;
+            while (_pending == null || _granule < end)
             {
                 Array.Clear(_frame, _frameFill, _frame.Length - _frameFill);
                 EncodeFrame();
             }
-            // The last granule position marks where the real samples end, so the decoder trims
-            // the padding of the last frame.
-            long end = _preSkip + _samplesIn / _encoder.NumChannels * _granuleScale;
             _ogg.PacketIn(new OggPacket(_pending, true, (int)Math.Min(_pendingGranule, end), _packetNumber++));
             FlushPages(true);
             _output.Flush();

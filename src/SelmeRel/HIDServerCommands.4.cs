@@ -514,7 +514,7 @@ namespace SelmeRel
 
             try
             {
-                if(UploadWorker.ActiveUploads.ContainsKey(clientFilePath))
+                if(UploadWorker.HasActiveWorker(clientFilePath))
                 {
                     response["status"] = "error";
                     response["code"] = "Inopportune";
@@ -639,7 +639,7 @@ namespace SelmeRel
                 {
                     response["status"] = "error";
                     response["code"] = "Bad-request";
-                    response["message"] = "method, if provided, must be an object.";
+                    response["message"] = "headers, if provided, must be an object.";
                     Send(response, o);
                     return;
                 }
@@ -725,6 +725,7 @@ namespace SelmeRel
 
             worker.OnReport += (report) =>
             {
+                report = (JObject)report.DeepClone();
                 report["command"] = "UploadFile";
                 report["mode"] = "active";
                 Send(report, o);
@@ -775,6 +776,7 @@ namespace SelmeRel
 
                 bool hasActiveWorker = UploadWorker.Subscribe(clientFilePath, (report) =>
                 {
+                    report = (JObject)report.DeepClone();
                     report["command"] = "UploadFile";
                     report["mode"] = "passive";
                     Send(report, o);

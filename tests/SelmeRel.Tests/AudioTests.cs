@@ -199,41 +199,45 @@ namespace SelmeRel.Tests
         [Fact]
         public void OpusOggWriterRoundTrip()
         {
-            var ms = new MemoryStream();
-            var w = new OpusOggWriter(ms, 16000, 2, 64000);
-            byte[] pcm = Sine(16800, 2);
-            for (int i = 0; i < pcm.Length; i += 1000)
-                w.Write(pcm, i, Math.Min(1000, pcm.Length - i));
-            w.Finish();
-
-            var packets = OggPackets(ms.ToArray());
-            byte[] head = packets[0].Data;
-            Assert.Equal("OpusHead", Encoding.ASCII.GetString(head, 0, 8));
-            Assert.Equal(2, head[9]);
-            int preSkip = BitConverter.ToUInt16(head, 10);
-            Assert.Equal(16000, BitConverter.ToInt32(head, 12));
-            Assert.Equal(2, packets[0].Flags & 2);
-            Assert.Equal("OpusTags", Encoding.ASCII.GetString(packets[1].Data, 0, 8));
-            Assert.Equal(0, packets[1].Granule);
-
-            IOpusDecoder decoder = OpusCodecFactory.CreateDecoder(48000, 2, null);
-            var outPcm = new short[5760 * 2];
-            long decoded = 0;
-            double energy = 0;
-            for (int k = 2; k < packets.Count; k++)
+            // One second at each rate: the end granule covers every sample and the pre-skip.
+            foreach (int rate in new[] { 16000, 48000 })
             {
-                var p = packets[k];
-                int n = decoder.Decode(p.Data, outPcm, 5760, false);
-                Assert.Equal(960, n);
-                decoded += n;
-                for (int i = 0; i < n * 2; i++) energy += Math.Abs(outPcm[i]);
-                if (p.Granule >= 0 && k < packets.Count - 1)
-                    Assert.Equal(decoded, p.Granule);
+                var ms = new MemoryStream();
+                var w = new OpusOggWriter(ms, rate, 2, 64000);
+                byte[] pcm = Sine(rate, 2);
+                for (int i = 0; i < pcm.Length; i += 1000)
+                    w.Write(pcm, i, Math.Min(1000, pcm.Length - i));
+                w.Finish();
+
+                var packets = OggPackets(ms.ToArray());
+                byte[] head = packets[0].Data;
+                Assert.Equal("OpusHead", Encoding.ASCII.GetString(head, 0, 8));
+                Assert.Equal(2, head[9]);
+                int preSkip = BitConverter.ToUInt16(head, 10);
+                Assert.Equal(rate, BitConverter.ToInt32(head, 12));
+                Assert.Equal(2, packets[0].Flags & 2);
+                Assert.Equal("OpusTags", Encoding.ASCII.GetString(packets[1].Data, 0, 8));
+                Assert.Equal(0, packets[1].Granule);
+
+                IOpusDecoder decoder = OpusCodecFactory.CreateDecoder(48000, 2, null);
+                var outPcm = new short[5760 * 2];
+                long decoded = 0;
+                double energy = 0;
+                for (int k = 2; k < packets.Count; k++)
+                {
+                    var p = packets[k];
+                    int n = decoder.Decode(p.Data, outPcm, 5760, false);
+                    Assert.Equal(960, n);
+                    decoded += n;
+                    for (int i = 0; i < n * 2; i++) energy += Math.Abs(outPcm[i]);
+                    if (p.Granule >= 0 && k < packets.Count - 1)
+                        Assert.Equal(decoded, p.Granule);
+                }
+                Assert.Equal(51 * 960, decoded);
+                Assert.Equal(4, packets.Last().Flags & 4);
+                Assert.Equal(48000, packets.Last().Granule - preSkip);
+                Assert.True(energy / decoded > 1000);
             }
-            Assert.Equal(53 * 960, decoded);
-            Assert.Equal(4, packets.Last().Flags & 4);
-            Assert.Equal(16800 * 3, packets.Last().Granule - preSkip);
-            Assert.True(energy / decoded > 1000);
         }
 
         // Splits an Ogg stream into packets; Granule is the page's granule position for the packet

@@ -178,14 +178,16 @@ namespace SelmeRel.Tests
                 Assert.Null(status["finished"]);
 
                 Control(client, "ResumeUpload", "resumed");
-                Report(watcher, "resumed", "passive");
+                // Each page's reports carry its own contextData: the watcher sent none.
+                Assert.Null(Report(watcher, "resumed", "passive")["contextData"]);
                 Report(client, "done");
                 Report(watcher, "done", "passive");
                 Assert.Equal(size, server.Body.Length);
 
                 // Abort while the upload is blocked in a chunk.
+                ProgramInstance.WaitUntil(() => !(bool)CheckStatus(client, "big.bin")["hasActiveWorker"], 10000, "the worker to end");
                 server.Gate.Reset();
-                client.Request(req);
+                Assert.Equal("starting", (string)client.Request(req)["status"]);
                 Report(client, "progress");
                 Control(client, "AbortUpload", "aborted");
                 Assert.True(File.Exists(Path.Combine(program.StorageDir, "big.bin.#INTERRUPTED")));
@@ -219,6 +221,7 @@ namespace SelmeRel.Tests
                 var cases = new[]
                 {
                     ("{\"command\":\"UploadFile\",\"file\":\"e.bin\",\"uploadUrl\":\"not a url\"}", "The upload URL could not be parsed."),
+                    (start + ",\"headers\":[]}", "headers, if provided, must be an object."),
                     (start + ",\"headers\":{\"Host\":\"x\"}}", "The header Host is not supported."),
                     (start + ",\"headers\":{\"Content-Length\":\"5\"}}", "The header content-length cannot be set."),
                     (start + ",\"chunkSize\":0}", "Please select a chunk size greater than 0"),
