@@ -15,7 +15,7 @@ namespace SelmeRel
     {
         public const string RemoteOrigin = "ws://SelmeRel.Remote";
 
-        /// <summary>The receivers whose peer answered the challenge and introduced itself.</summary>
+        /// <summary>The receivers whose peer introduced itself; a wrong challenge answer closes the link.</summary>
         public static List<SocketRemoteReceiver> receivers = new List<SocketRemoteReceiver>();
 
         /// <summary>Session-ID from SetUserID when the peer sends one, else the socket's session.</summary>
@@ -53,14 +53,14 @@ namespace SelmeRel
             }
             JObject o = JObject.Parse(e.Data);
             string command = (string)o["command"];
-            if (!challengeAccepted)
+            if (!challengeAccepted && command == "ChallengeAccepted")
             {
-                if (command == "ChallengeAccepted" && (string)o["response"] == s2 + s1)
+                if ((string)o["response"] == s2 + s1)
                 {
                     challengeAccepted = true;
                     return;
                 }
-                Trace.WriteLine("SocketRemoteReceiver: challenge not answered, closing the link");
+                Trace.WriteLine("SocketRemoteReceiver: challenge answered wrongly, closing the link");
                 Sessions.CloseSession(ID);
                 return;
             }

@@ -217,6 +217,16 @@ namespace SelmeRel.Tests
                 send(new JObject { ["command"] = "Packet", ["id"] = id, ["object"] = new JObject { ["command"] = "ListHIDDevices", ["contextData"] = 9 } });
                 Assert.Equal("ListHIDDevices", (string)hid.Next(x => (int?)x["contextData"] == 9)["command"]);
                 Assert.Contains("connection nobody not found", program.Log());
+
+                // The relay's SetUserID may come before any challenge answer.
+                using (var relay = program.Connect("ws://SelmeRel.Remote", "/remote"))
+                {
+                    relay.Next(x => (string)x["command"] == "Challenge");
+                    relay.Socket.Send(new JObject { ["command"] = "SetUserID", ["Client-User"] = "bob", ["Client-Machine"] = "pc2", ["Session-ID"] = 7 }.ToString());
+                    ProgramInstance.WaitUntil(() => program.Log().Contains("registered bob on pc2 for session 7"), 10000, "the relay's registration");
+                    relay.Socket.Send(new JObject { ["command"] = "Packet", ["id"] = id, ["object"] = new JObject { ["command"] = "GetInfo", ["contextData"] = 10 } }.ToString());
+                    Assert.Equal("GetInfo", (string)hid.Next(x => (int?)x["contextData"] == 10)["command"]);
+                }
                 send(new JObject { ["command"] = "ReportConnectionError", ["id"] = id, ["message"] = "device gone" });
                 JObject err = hid.Next(x => (string)x["status"] == "error");
                 Assert.Equal("redirect-connection-error", (string)err["code"]);
