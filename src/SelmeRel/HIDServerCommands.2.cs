@@ -366,6 +366,7 @@ namespace SelmeRel
 			{
 				// Roll back encoder/file output so it doesn't keep an orphaned handle.
 				ReleaseFileWriter();
+				try { newCap.Dispose(); } catch { }
 				return Fail(resp, "System-error", "Failed to start WASAPI loopback: " + ex.Message);
 			}
 

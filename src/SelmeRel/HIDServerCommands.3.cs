@@ -226,9 +226,8 @@ namespace SelmeRel
                 r["code"] = "Failed";
                 r["message"] = "Failed to close file while processing StopWritingToFile request.";
                 Send(r, o);
-                // A fresh object is used so the "done" reply that follows carries none of the
-                // failure fields; both replies are sent.
-                r = new JObject();
+                // The failure is the only reply; no "done" follows it.
+                return;
             }
 
             r["command"] = "WritingToFile";

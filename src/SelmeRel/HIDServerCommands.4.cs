@@ -139,6 +139,7 @@ namespace SelmeRel
                 {
                     if ((string)o["layers"] == "recording")
                     {
+                        binaryFileReadStream.Close();
                         throw new NotImplementedException("reading recording view not implemented (yet?)");
                     }
                     else if ((string)o["layers"] == "playback") // Immediate full extract from file.

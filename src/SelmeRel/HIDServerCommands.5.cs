@@ -224,6 +224,15 @@ namespace SelmeRel
                     return;
                 }
                 bufferSize = (uint)o["bufferSize"];
+                // A zero buffer reads nothing, which the copy loop below would repeat forever.
+                if (bufferSize == 0)
+                {
+                    r["status"] = "error";
+                    r["code"] = "Bad-request";
+                    r["message"] = "MergeWavLayers bufferSize must be greater than 0.";
+                    Send(r, o);
+                    return;
+                }
                 // The limit is 1 MiB. Without it, a client could force a large buffer allocation.
                 if (bufferSize > 1048576)
                 {
@@ -302,8 +311,13 @@ namespace SelmeRel
             }
 
             // Every layer must lie inside the source file before any output is created.
-            // CheckFileLength replies on failure.
-            if (!CheckFileLength(o, layers, srcReadStream.Length)) return;
+            // CheckFileLength replies on failure. Each failure from here until the output is
+            // created closes the source file before it returns.
+            if (!CheckFileLength(o, layers, srcReadStream.Length))
+            {
+                srcReadStream.Close();
+                return;
+            }
 
             // create output file
             try
@@ -328,6 +342,7 @@ namespace SelmeRel
                     r["code"] = "Unsafe";
                     r["message"] = "Operation Canceled.";
                     Send(r, o);
+                    srcReadStream.Close();
                     return;
                 }
                 if (File.Exists(fileName))
@@ -354,6 +369,7 @@ namespace SelmeRel
                         r["code"] = "IO";
                         r["message"] = "The output file already exists.";
                         Send(r, o);
+                        srcReadStream.Close();
                         return;
                     }
                 }
@@ -367,6 +383,7 @@ namespace SelmeRel
                     r["code"] = "IO";
                     r["message"] = "Error when trying to createt file";
                     Send(r, o);
+                    srcReadStream.Close();
                     return;
                 }
             }
@@ -376,6 +393,7 @@ namespace SelmeRel
                 r["code"] = "Failed";
                 r["message"] = "Failed to open file for writing while processing MergeLayers request.";
                 Send(r, o);
+                srcReadStream.Close();
                 return;
             }
 
@@ -693,9 +711,8 @@ namespace SelmeRel
 			OriginValidator = CyteRaOriginValidator;
 
 			connectionTime = DateTime.Now;
-			// The pre-increment is not atomic. Connections constructed at the same time could get
-			// the same id.
-			connectionID = ++connectionCounter;
+			// The increment is atomic, so connections constructed at the same time get distinct ids.
+			connectionID = Interlocked.Increment(ref connectionCounter);
 			InitCommandHandlers();
 			Trace.WriteLine($"{WebSocketDiagnostics.Timestamp()} constructed connection {connectionID}" + $" in {constructSw.ElapsedMilliseconds} ms");
 		}

@@ -377,7 +377,8 @@ namespace SelmeRel
 				ret["status"] = "done";
 			}
 			else {
-				ret["status"] = "";
+				ret["status"] = "error";
+				ret["message"] = "No window matches the title";
 			}
 
 			Send(ret, o);
@@ -466,9 +467,10 @@ namespace SelmeRel
 			return LCS_len(s1, s2, s1.Length, s2.Length, mem);
 		}
 
+		// mem holds the length plus one, so a length of 0 is cached too; 0 means not computed.
 		private static int LCS_len(String s1, String s2, int m, int n, int[,] mem) {
 			if(mem[m, n] != 0)
-				return mem[m, n];
+				return mem[m, n] - 1;
 
 			int result;
 			if(m == 0 || n == 0) result = 0;
@@ -479,7 +481,7 @@ namespace SelmeRel
 			int len2 = LCS_len(s1, s2, m   , n - 1, mem);
 			result = Math.Max(len1, len2);
 			}
-			mem[m, n] = result;
+			mem[m, n] = result + 1;
 			return result;
 		}
 

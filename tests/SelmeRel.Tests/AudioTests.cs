@@ -40,6 +40,15 @@ namespace SelmeRel.Tests
             Assert.Contains(messagePart, (string)r["message"]);
         }
 
+        /// <summary>The program's open file descriptors, as ls -l lists them.</summary>
+        static string OpenFiles(ProgramInstance p)
+        {
+            var ls = Process.Start(new ProcessStartInfo("ls", "-l /proc/" + p.Process.Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true });
+            string fds = ls.StandardOutput.ReadToEnd();
+            Assert.Contains("->", fds);
+            return fds;
+        }
+
         [Fact]
         public void MergeWavLayersWritesWavAndOggAndRefusesBadRequests()
         {
@@ -81,6 +90,9 @@ namespace SelmeRel.Tests
                 Assert.Equal("ready", (string)Req(c, "MergeWavLayers", new { srcFile = "src.raw", dstFile = "out.wav", layers, overwrite = true })["status"]);
                 AssertError(Req(c, "MergeWavLayers", new { srcFile = "src.raw", dstFile = "y.wav", layers, format = "ogg" }), "Bad-request", "must be an array");
                 AssertError(Req(c, "MergeWavLayers", new { srcFile = "src.raw", dstFile = "y.wav", layers, format = new[] { 3 } }), "Bad-request", "array of strings");
+                AssertError(Req(c, "MergeWavLayers", new { srcFile = "src.raw", dstFile = "y.wav", layers, bufferSize = 0 }), "Bad-request", "greater than 0");
+                // The refused merges left the source file closed.
+                Assert.DoesNotContain("src.raw", OpenFiles(program));
             }
         }
 
@@ -113,10 +125,7 @@ namespace SelmeRel.Tests
                 byte[] opus = File.ReadAllBytes(Path.Combine(program.StorageDir, "cap.opus"));
                 Assert.Equal("OpusHead", Encoding.ASCII.GetString(OggPackets(opus)[0].Data, 0, 8));
                 Assert.Empty(File.ReadAllBytes(Path.Combine(program.StorageDir, "cap.pcm")));
-                var ls = Process.Start(new ProcessStartInfo("ls", "-l /proc/" + program.Process.Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true });
-                string fds = ls.StandardOutput.ReadToEnd();
-                Assert.Contains("->", fds);
-                Assert.DoesNotContain("cap.", fds);
+                Assert.DoesNotContain("cap.", OpenFiles(program));
                 // The kept file is not replaced without overwrite.
                 AssertError(Req(c, "StartSystemAudioCapture", new { destination = "file", file = "cap.opus", fileFormat = "opus" }), "IO", "already exists");
             }

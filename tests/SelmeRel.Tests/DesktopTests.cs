@@ -115,6 +115,16 @@ namespace SelmeRel.Tests
         }
 
         [Fact]
+        public void WindowTitleLikenessEndsForUnrelatedTitles()
+        {
+            MethodInfo lcs = typeof(HIDServerCommands).GetMethod("LCS_len", BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(string), typeof(string) }, null);
+            var unrelated = System.Threading.Tasks.Task.Run(() => (int)lcs.Invoke(null, new object[] { "Untitled-Notepad.txt", "WQZ 0123456789 BCFGHJK" }));
+            Assert.True(unrelated.Wait(10000), "no result for titles with no letter in common");
+            Assert.Equal(0, unrelated.Result);
+            Assert.Equal(7, (int)lcs.Invoke(null, new object[] { "Notepad", "Untitled - Notepad" }));
+        }
+
+        [Fact]
         public void GatewayRoutesRepliesInputMessagesAndCommands()
         {
             string profile = Path.Combine(Path.GetTempPath(), "selmerel-gateway-" + Guid.NewGuid().ToString("N"));
