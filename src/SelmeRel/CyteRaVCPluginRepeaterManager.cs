@@ -36,7 +36,8 @@ namespace SelmeRel
             try
             {
                 repeater.OpenConnection(this.server, this.serverPort);
-                HIDRepeaterManager.repeaters.Add(repeater);
+                lock (HIDRepeaterManager.repeaters)
+                    HIDRepeaterManager.repeaters.Add(repeater);
                 SocketDesktopGateway.SendNotification(unchecked((int)WTSGetActiveConsoleSessionId()), "Virtual channel setup");
 
             } catch (Exception ex)

@@ -69,9 +69,10 @@ namespace SelmeRel
         protected virtual void OnCloseChannel()
         {
             OnClose(null);
-            if (HIDRepeaterManager.repeaters.Contains(this)) {
-                HIDRepeaterManager.repeaters.Remove(this);
-            }
+            lock (HIDRepeaterManager.repeaters)
+                if (HIDRepeaterManager.repeaters.Contains(this)) {
+                    HIDRepeaterManager.repeaters.Remove(this);
+                }
         }
 
         // send the user ID over the channel as we need to have the same unique session name
@@ -112,12 +113,14 @@ namespace SelmeRel
                 if (encryptionEnabled)
                 {
                     System.Diagnostics.Trace.WriteLine("HIDRepeater: Received text message but there is an encryption configured");
+                    return;
                 }
                 System.Diagnostics.Trace.WriteLine("Repeater OnMessage>>>>" + plainMessage);
                 ProcessMessage(plainMessage);
             }
-            catch
+            catch (Exception e)
             {
+                System.Diagnostics.Trace.WriteLine("HIDRepeater.OnMessage: " + e.ToString());
             }
         }
         protected void OnMessageFromChannel(byte[] rawData)

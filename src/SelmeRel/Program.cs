@@ -67,12 +67,11 @@ namespace SelmeRel
                         // already open.
                         if (!_messageShown)
                         {
+                            _messageShown = true;
                             // The box runs on its own thread so the listener keeps consuming
                             // signals. DefaultDesktopOnly lets it show without an owner form.
                             new Thread(() =>
                             {
-                                _messageShown = true;
-
                                 MessageBox.Show(
                                     "T-Pro Device Controller is already running.",
                                     "T-Pro Device Controller",
@@ -205,6 +204,7 @@ namespace SelmeRel
                     var process = Process.Start("regedit.exe", $"/s \"{regFilePath}\"");
                     process?.WaitForExit();
                 }
+                key?.Close();
             }
             catch (Exception e)
             {
@@ -329,7 +329,7 @@ namespace SelmeRel
                 Trace.WriteLine("GUID file is missing, create new guid");
                 File.WriteAllText(guidfilepath, Guid.NewGuid().ToString());
                 File.SetAttributes(guidfilepath, FileAttributes.ReadOnly);
-                File.SetAttributes(guidfilepath, FileAttributes.Hidden);
+                File.SetAttributes(guidfilepath, FileAttributes.ReadOnly | FileAttributes.Hidden);
             }
             // The whole file text is used as the ID, untrimmed.
             InstallationGUID = File.ReadAllText(guidfilepath);

@@ -64,9 +64,9 @@ namespace SelmeRel {
                 Trace.WriteLine("startServerOnDemand: Failed to start server - " + ex.Message);
             }
 
-            // Reached after a failed start as well; if startServer threw before assigning wssv,
-            // this dereference throws out of the method.
-            if (wssv.IsListening)
+            // Reached after a failed start as well, with wssv still null if startServer threw before
+            // assigning it.
+            if (wssv != null && wssv.IsListening)
                 return;
 
             /* If we are not able to start locally, then developer mode */
@@ -84,9 +84,12 @@ namespace SelmeRel {
                     System.Threading.Thread.Sleep(1000);
                     // Each failed take-over builds a new watchdog client with its own OnClose
                     // handler, so this keeps retrying for as long as the other server holds the
-                    // port.
-                    startServerOnDemand();
-                    CyteRaVCServerProgram.restart();
+                    // port. The retry runs on the form's thread, which owns the menu items.
+                    BeginInvoke((Action)(() =>
+                    {
+                        startServerOnDemand();
+                        CyteRaVCServerProgram.restart();
+                    }));
                  };
                 wsClient.OnOpen += (sender, e) =>
                 {
@@ -423,7 +426,14 @@ namespace SelmeRel {
 
         private void ServerStartToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            startServer();
+            try
+            {
+                startServer();
+            } catch
+            {
+                Trace.WriteLine("Failed to start server from menu");
+                MessageBox.Show("Failed to start WebSocketServer, there is possbly another instance of SelmeRel active");
+            }
         }
 
         private void enableToolStripMenuItem_Click(object sender, EventArgs e)

@@ -20,12 +20,13 @@ namespace SelmeRel
                 // This is captured once per start and stamped on every response, so the service
                 // can route replies to the right user session.
                 sessionId = Process.GetCurrentProcess().SessionId;
-                // Any earlier client is closed and dropped before a new one is created, so only
-                // one connection exists at a time.
+                // Any earlier client is dropped and closed before a new one is created, so only
+                // one connection exists at a time; its close handler no longer reconnects.
                 if (_controllerClient != null || _controllerClient?.ReadyState == WebSocketState.Open)
                 {
-                    _controllerClient.Close();
+                    WebSocket earlier = _controllerClient;
                     _controllerClient = null;
+                    earlier.Close();
                 }
                 _controllerClient = new WebSocket("ws://127.0.0.1:8776/desktop");
                 _controllerClient.Origin = "ws://SelmeRel.DesktopController";
@@ -49,13 +50,16 @@ namespace SelmeRel
                         WebSocketDiagnostics.Timestamp() +
                         " StartControllerClient: WatchDog Client closed" +
                         $" session={sessionId} {WebSocketDiagnostics.Describe(e)}");
+                    if (sender != _controllerClient)
+                        return;
                     // The pause keeps reconnect attempts from spinning while the local service is
                     // down.
                     System.Threading.Thread.Sleep(1000);
-                    // Reconnecting from inside the close handler replaces the static client, and
-                    // each failed attempt closes again, so retries repeat about once a second for
-                    // as long as the service is unreachable.
-                    StartControllerClient();
+                    // The reconnect replaces the static client, and each failed attempt closes
+                    // again, so retries repeat about once a second for as long as the service is
+                    // unreachable. A failed connect closes inside Connect, so the reconnect runs
+                    // on a pool thread rather than nesting on this one.
+                    System.Threading.ThreadPool.QueueUserWorkItem(_ => StartControllerClient());
                 };
 
                 _controllerClient.Connect();

@@ -369,6 +369,12 @@ namespace SelmeRel
                     {
                         h(o);
                     }
+                    catch (ThreadAbortException)
+                    {
+                        // An abort of the upload thread is no fault of the handler, which stays
+                        // subscribed for the "aborted" report.
+                        throw;
+                    }
                     catch
                     {
                         // A handler that throws is unsubscribed, so a subscriber that went away
@@ -424,9 +430,11 @@ namespace SelmeRel
                             o["status"] = "progress";
                         }
 
-                        // If the file shrinks after Length was read, Read returns 0,
-                        // remainingBytes never reaches 0, and the loop keeps going.
+                        // If the file shrinks after Length was read, Read returns 0 before
+                        // remainingBytes reaches 0, and the upload fails.
                         int r = fs.Read(part, 0, chunkSize);
+                        if (r == 0 && reportedRemainingBytes > 0)
+                            throw new EndOfStreamException("The file ended " + reportedRemainingBytes + " bytes short of its length " + length);
                         
                         s.Write(part, 0, r);
                         s.Flush();
@@ -458,6 +466,7 @@ namespace SelmeRel
                             // NullReferenceException.
                             reportWriter.WriteLine("");
                             reportWriter.WriteLine(" ---------- BEGIN RESPONSE ------------- ");
+                            reportWriter.Flush();
                         }catch { }
 
                         while ((r = s.Read(buffer, 0, chunkSize)) != 0)
@@ -466,8 +475,8 @@ namespace SelmeRel
                             {
                                 try
                                 {
-                                    // Raw response bytes are written to the base stream, past any
-                                    // text still buffered in the StreamWriter.
+                                    // Raw response bytes are written to the base stream, after the
+                                    // text flushed above.
                                     reportWriter.BaseStream.Write(buffer, 0, r);
                                 }catch { }
                             }

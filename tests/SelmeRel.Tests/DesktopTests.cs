@@ -75,15 +75,22 @@ namespace SelmeRel.Tests
         [Fact]
         public void ControllerRunsForwardedCommandAndAnswersWithItsConnectionID()
         {
+            // The port is held by a /hid alone at first, so the controller finds no /desktop. A
+            // useLoopbackIP that is not a boolean stops startServer before it makes a server.
             var server = new WebSocketServer(Url);
-            server.AddWebSocketService<FakeGateway>("/desktop");
             server.AddWebSocketService<Watchdog>("/hid");
             server.Start();
-            var program = new ProgramInstance();
+            var program = new ProgramInstance(new JObject { ["useLoopbackIP"] = "yes", ["startVCServer"] = true });
             try
             {
                 program.Start(waitForPort: false);
                 {
+                    // The start goes on while the controller retries, and the controller links once
+                    // the gateway is there.
+                    ProgramInstance.WaitUntil(() => program.Log().Contains("Started CyteRaVCServer.exe"), 60000, "the start to go past the controller");
+                    Process.GetProcessById(int.Parse(System.Text.RegularExpressions.Regex.Match(program.Log(), @"Started CyteRaVCServer.exe pid (\d+)").Groups[1].Value)).Kill();
+                    Assert.Contains("StartControllerClient: WatchDog Client closed", program.Log());
+                    server.AddWebSocketService<FakeGateway>("/desktop");
                     ProgramInstance.WaitUntil(() => FakeGateway.Link != null, 60000, "the controller link");
                     Assert.Contains("startServerOnDemand: WatchDog Client OnOpen", program.Log());
                     FakeGateway.Link.SendText("{\"command\":\"ShowNotification\",\"text\":\"hi\",\"connectionID\":42,\"contextData\":\"ctx\"}");

@@ -57,6 +57,8 @@ namespace SelmeRel.Tests
             public override void OpenConnection() { }
             public override void SendOverChannel(string s) => Sent.Enqueue(s);
             public void Feed(string s) => ProcessMessage(s);
+            public void FeedText(string s) => OnMessageFromChannel(s);
+            public void Encrypt() => encryptionEnabled = true;
             public void LinkClosed() => OnCloseChannel();
         }
 
@@ -247,6 +249,12 @@ namespace SelmeRel.Tests
             var b = new EncryptedChannel { encryptionKey = a.MakeKey() };
             Assert.NotEqual(a.encryptionKey, b.encryptionKey);
             Assert.ThrowsAny<Exception>(() => Assert.Equal("{\"command\":\"Packet\"} äö", b.DecryptString(x)));
+
+            // A repeater with encryption on does not run a plain text from the peer.
+            var rep = new LinkRepeater();
+            rep.Encrypt();
+            rep.FeedText("{\"command\":\"Challenge\",\"s1\":\"ab\",\"s2\":\"cd\"}");
+            Assert.Empty(rep.Sent);
 
             var packer = new ReceivedDataPacker();
             string all = "{\"a\":{\"b\":\"}{\\\"\"}}\n{\"c\":1}{\"d\":[{}]}";

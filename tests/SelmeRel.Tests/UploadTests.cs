@@ -194,6 +194,18 @@ namespace SelmeRel.Tests
                 server.Gate.Set();
                 ProgramInstance.WaitUntil(() => !(bool)CheckStatus(client, "big.bin")["hasActiveWorker"], 10000, "the worker to end");
 
+                // The file is cut short while the upload is paused: the upload ends with an error.
+                server.Gate.Reset();
+                Assert.Equal("starting", (string)client.Request(req)["status"]);
+                Report(client, "progress");
+                Assert.Equal("success", (string)client.Request("{\"command\":\"PauseUpload\",\"file\":\"big.bin\"}")["status"]);
+                server.Gate.Set();
+                Report(client, "paused");
+                File.WriteAllBytes(Path.Combine(program.StorageDir, "big.bin"), new byte[0]);
+                Control(client, "ResumeUpload", "resumed");
+                Report(client, "error");
+                ProgramInstance.WaitUntil(() => !(bool)CheckStatus(client, "big.bin")["hasActiveWorker"], 10000, "the worker to end");
+
                 foreach (string cmd in new[] { "PauseUpload", "ResumeUpload", "AbortUpload" })
                 {
                     JObject r = client.Request("{\"command\":\"" + cmd + "\",\"file\":\"big.bin\"}");
