@@ -31,7 +31,7 @@ namespace SelmeRel
                 return;
             }
 
-            if (!o.ContainsKey(DestinationFile))
+            if (!o.ContainsKey("file"))
             {
                 r["command"] = "WritingToFile";
                 r["status"] = "error";
@@ -42,12 +42,12 @@ namespace SelmeRel
             }
             else
             {
-                if (o[DestinationFile].Type != JTokenType.String)
+                if (o["file"].Type != JTokenType.String)
                 {
                     r["command"] = "WritingToFile";
                     r["status"] = "error";
                     r["code"] = "Bad-request";
-                    r["message"] = "StartWritingToFile command file field is " + o[DestinationFile].Type.ToString() + ", string was expected.";
+                    r["message"] = "StartWritingToFile command file field is " + o["file"].Type.ToString() + ", string was expected.";
                     Send(r, o);
                     return;
                 }
@@ -92,7 +92,7 @@ namespace SelmeRel
             {
                 // The requested name is resolved before the containment check, so the check
                 // applies to the path actually opened.
-                realFile = GetBaseFile(o[DestinationFile].ToString());
+                realFile = GetBaseFile(o["file"].ToString());
 
                 if (!isInTheBox(realFile))
                 {
@@ -142,7 +142,7 @@ namespace SelmeRel
                     r["command"] = "WritingToFile";
                     r["status"] = "error";
                     r["code"] = "Bad-request";
-                    r["message"] = "StartWritingToFile mode is not a string, valid modes are 'w' or 'a'."; ;
+                    r["message"] = "StartWritingToFile mode is not a string, valid modes are 'w' or 'a'.";
                     Send(r, o);
                     return;
                 }
@@ -358,10 +358,10 @@ namespace SelmeRel
             // otherwise the computed size would be short.
             binaryFileWriter.Flush();
 
-            long p = binaryFileWriteStream.Position;
+            long dataEndPos = binaryFileWriteStream.Position;
             // Bytes written after the 16-byte header, e.g. header at 100 and position 1116 gives
             // 1116 - 100 - 16 = 1000. The cast assumes a layer stays under 2 GiB.
-            int rawChunkDataSize = (Int32) (p - layerHeaderPos - 16);
+            int rawChunkDataSize = (Int32) (dataEndPos - layerHeaderPos - LAYER_HEADER_SIZE);
             binaryFileWriteStream.Position = layerHeaderPos;
             binaryFileWriter.Write(System.Text.Encoding.ASCII.GetBytes("LAYR"));
             // Skip the tag and the Int32 offset (4 + 4 bytes) to reach the size field.
@@ -371,7 +371,7 @@ namespace SelmeRel
 
             // Return to the end of the data so later layers are appended after this one rather
             // than over the header.
-            binaryFileWriteStream.Position = p;
+            binaryFileWriteStream.Position = dataEndPos;
 
             hasLayerInProgress = false;
 
@@ -384,7 +384,7 @@ namespace SelmeRel
             Stream fs;
             JObject r = new JObject();
 
-            if (!o.ContainsKey(DestinationFile))
+            if (!o.ContainsKey("file"))
             {
                 r["status"] = "error";
                 r["code"] = "Bad-request";
@@ -394,11 +394,11 @@ namespace SelmeRel
             }
             else
             {
-                if (o[DestinationFile].Type != JTokenType.String)
+                if (o["file"].Type != JTokenType.String)
                 {
                     r["status"] = "error";
                     r["code"] = "Bad-request";
-                    r["message"] = "command with file field as " + o[DestinationFile].Type.ToString() + ", string was expected.";
+                    r["message"] = "command with file field as " + o["file"].Type.ToString() + ", string was expected.";
                     Send(r, o);
                     return;
                 }
@@ -409,7 +409,7 @@ namespace SelmeRel
             JArray layers;
             try
             {
-                realFile = GetBaseFile(o[DestinationFile].ToString());
+                realFile = GetBaseFile(o["file"].ToString());
                 if (!isInTheBox(realFile))
                 {
                     r["status"] = "error";
@@ -434,7 +434,7 @@ namespace SelmeRel
 
             // When parsing fails, null is returned after the error reply has already been sent, so
             // no success reply follows.
-            layers = ParseStreamRecoringLayers(o, fs);
+            layers = ParseStreamRecordingLayers(o, fs);
             fs.Close();
 
             if (layers != null)
@@ -446,7 +446,7 @@ namespace SelmeRel
             }
         }
 
-        private JArray ParseStreamRecoringLayers(JObject o, Stream fs)
+        private JArray ParseStreamRecordingLayers(JObject o, Stream fs)
         {
             JObject r = new JObject();
             BinaryReader reader = new BinaryReader(fs);
@@ -488,7 +488,7 @@ namespace SelmeRel
 
             // Loop only while a whole 16-byte header fits; fewer trailing bytes end the walk and
             // are handled after the loop.
-            while (fs.Position <= totalFileSize - 16)
+            while (fs.Position <= totalFileSize - LAYER_HEADER_SIZE)
             {
                 JObject layer = new JObject();
                 // ReadBytes at end of stream returns fewer bytes; that cannot happen here because
@@ -568,7 +568,7 @@ namespace SelmeRel
                     {
                         // Rewind to the header start so the position after the loop marks where
                         // the unfinished layer begins.
-                        fs.Position = fs.Position - 16;
+                        fs.Position = fs.Position - LAYER_HEADER_SIZE;
                         break;
                     } else
                     {
@@ -583,7 +583,7 @@ namespace SelmeRel
                             // Rewrite the header as a finalized layer with its true size, the same
                             // patch FinalizeDataLayer applies. The mode field is skipped and left
                             // unchanged.
-                            fs.Position = fs.Position - 16;
+                            fs.Position = fs.Position - LAYER_HEADER_SIZE;
                             writer.Write(System.Text.Encoding.ASCII.GetBytes("LAYR"));
                             fs.Position = fs.Position + 4;
                             writer.Write(size);
@@ -604,7 +604,7 @@ namespace SelmeRel
 
                 // Position is just past the 16-byte header here, so subtracting 16 gives the
                 // header's start and filePos is the first audio byte.
-                layer["headerStart"] = fs.Position - 16;
+                layer["headerStart"] = fs.Position - LAYER_HEADER_SIZE;
                 layer["offset"] = offset;
                 layer["size"] = size;
                 layer["filePos"] = fs.Position;

@@ -78,9 +78,9 @@ namespace SelmeRel
         /// </summary>
         protected override void OnClose(CloseEventArgs e)
         {
-            HIDServerCommands i = SocketDesktopGateway._services.FirstOrDefault(x => x.clientSessionId == clientSessionId && x.connectionID == connectionID);
-            if (i != null)
-                SocketDesktopGateway._services.Remove(i);
+            HIDServerCommands service = SocketDesktopGateway._services.FirstOrDefault(x => x.clientSessionId == clientSessionId && x.connectionID == connectionID);
+            if (service != null)
+                SocketDesktopGateway._services.Remove(service);
             DateTime closeAt = DateTime.Now;
             Trace.WriteLine(closeAt.ToString("dd/MM/yyyy HH:mm:ss.fff") + string.Format(" closing connection {0}", connectionID)
                 + string.Format(" sessionGuid={0} clientSessionId={1}", ID, clientSessionId)
@@ -459,25 +459,24 @@ namespace SelmeRel
             Send(ero, o);
         }
 
-        public void HIDInputMessage(IntPtr hDevice, RawInput.Win32.DeviceInfoHID deviceInfo, byte[] s)
+        public void HIDInputMessage(IntPtr hDevice, RawInput.Win32.DeviceInfoHID deviceInfo, byte[] report)
         {   
             // Reports from the device with VendorID 0x911 and ProductID 0xC1C are forwarded only
             // when byte 0 is 0x00 and byte 1 is 0x80; every other report from it is logged and
             // dropped. The indexing assumes the report is at least two bytes long.
             if ((deviceInfo.VendorID == 0x911) && (deviceInfo.ProductID == 0xC1C))
             {
-                if ((s[0] != 0x00) || (s[1] != 0x80))
+                if ((report[0] != 0x00) || (report[1] != 0x80))
                 {
-                    Trace.WriteLine(DateTime.Now.ToString() + " - Filtering SpMike message 0x" + BitConverter.ToString(s));
+                    Trace.WriteLine(DateTime.Now.ToString() + " - Filtering SpMike message 0x" + BitConverter.ToString(report));
                     return;
                 }
             }
-            JObject uhs = new JObject {
+            JObject inputMessage = new JObject {
                 ["command"] = "HIDInputMessage"
             };
             try {
-                JObject device = new JObject();
-                device = new JObject
+                JObject device = new JObject
                 {
                     ["VendorID"] = deviceInfo.VendorID,
                     ["ProductID"] = deviceInfo.ProductID,
@@ -487,19 +486,19 @@ namespace SelmeRel
                     ["VersionNumber"] = deviceInfo.VersionNumber,
                     
                 };
-                uhs["device"] = device;                
+                inputMessage["device"] = device;                
                 // Data is written as one hex string with no separators, so bytes 00 80 1F become
                 // "0x00801F".
-                uhs["data"] = "0x" + BitConverter.ToString(s).Replace("-", "");
-                uhs["status"] = "success";
+                inputMessage["data"] = "0x" + BitConverter.ToString(report).Replace("-", "");
+                inputMessage["status"] = "success";
 
-                Send(uhs);
+                Send(inputMessage);
             }
             catch (Exception e)
             {
-                uhs["status"] = "error";
-                uhs["message"] = e.ToString();
-                Send(uhs.ToString());
+                inputMessage["status"] = "error";
+                inputMessage["message"] = e.ToString();
+                Send(inputMessage.ToString());
             }
         }
 

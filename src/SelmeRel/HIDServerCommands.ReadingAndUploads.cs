@@ -60,7 +60,7 @@ namespace SelmeRel
                 return;
             }
 
-            if (!o.ContainsKey(DestinationFile))
+            if (!o.ContainsKey("file"))
             {
                 response["command"] = "ReadingFromFile";
                 response["status"] = "error";
@@ -70,12 +70,12 @@ namespace SelmeRel
                 return;
             }
 
-            if (o[DestinationFile].Type != JTokenType.String)
+            if (o["file"].Type != JTokenType.String)
             {
                 response["command"] = "ReadingFromFile";
                 response["status"] = "error";
                 response["code"] = "Bad-request";
-                response["message"] = $"StartReadingFromFile command with file field as {o[DestinationFile].Type.ToString()}, string was expected.";
+                response["message"] = $"StartReadingFromFile command with file field as {o["file"].Type.ToString()}, string was expected.";
                 Send(response, o);
                 return;
             }
@@ -84,7 +84,7 @@ namespace SelmeRel
 
             try
             {
-                FilePath = GetBaseFile(o[DestinationFile].ToString());
+                FilePath = GetBaseFile(o["file"].ToString());
 
                 if (!isInTheBox(FilePath))
                 {
@@ -144,7 +144,7 @@ namespace SelmeRel
                     }
                     else if ((string)o["layers"] == "playback") // Immediate full extract from file.
                     {
-                        JArray recLayers = ParseStreamRecoringLayers(o, binaryFileReadStream);
+                        JArray recLayers = ParseStreamRecordingLayers(o, binaryFileReadStream);
 
                         if (recLayers == null)
                         {
@@ -285,7 +285,7 @@ namespace SelmeRel
                         Send(response, o);
                         return;
                     }
-                    binaryFileReadChunckSize = chunkSize;
+                    binaryFileReadChunkSize = chunkSize;
                 }
                 else
                 {
@@ -310,7 +310,7 @@ namespace SelmeRel
                     Send(response, o);
                     return;
                 }
-                binaryFileReadChunckSize = (int)length;
+                binaryFileReadChunkSize = (int)length;
             }
 
             binaryFileReadStream.Seek(offset, SeekOrigin.Begin);
@@ -341,9 +341,9 @@ namespace SelmeRel
             int actualChunkSize;
 
 
-            if (binaryFileReadChunckSize < binaryFileReadLength)
+            if (binaryFileReadChunkSize < binaryFileReadLength)
             {
-                actualChunkSize = binaryFileReadChunckSize;
+                actualChunkSize = binaryFileReadChunkSize;
             }
             else
             {
@@ -447,7 +447,7 @@ namespace SelmeRel
             response["command"] = "UploadFile";
             response["INSTALLATION_GUID"] = Program.InstallationGUID;
 
-            if (!o.ContainsKey(DestinationFile))
+            if (!o.ContainsKey("file"))
             {
                 response["status"] = "error";
                 response["code"] = "Bad-request";
@@ -457,12 +457,12 @@ namespace SelmeRel
             }
 
 
-            response[DestinationFile] = o[DestinationFile];
-            if (o[DestinationFile].Type != JTokenType.String)
+            response["file"] = o["file"];
+            if (o["file"].Type != JTokenType.String)
             {
                 response["status"] = "error";
                 response["code"] = "Bad-request";
-                response["message"] = $"UploadFile command with file field as {o[DestinationFile].Type.ToString()}, string was expected.";
+                response["message"] = $"UploadFile command with file field as {o["file"].Type.ToString()}, string was expected.";
                 Send(response, o);
                 return;
             }
@@ -509,7 +509,7 @@ namespace SelmeRel
                 }
             }
 
-            string clientFilePath = o[DestinationFile].ToString();
+            string clientFilePath = o["file"].ToString();
             HttpWebRequest request;
             string uploadUrl;
 
@@ -525,7 +525,7 @@ namespace SelmeRel
                     return;
                 }
 
-                filePath = GetBaseFile((string)o[DestinationFile]);
+                filePath = GetBaseFile((string)o["file"]);
 
                 if (!isInTheBox(filePath))
                 {
@@ -746,7 +746,7 @@ namespace SelmeRel
             };
 
 
-            if (!o.ContainsKey(DestinationFile))
+            if (!o.ContainsKey("file"))
             {
                 response["status"] = "error";
                 response["code"] = "Bad-request";
@@ -756,20 +756,20 @@ namespace SelmeRel
             }
 
 
-            response[DestinationFile] = o[DestinationFile];
-            if (o[DestinationFile].Type != JTokenType.String)
+            response["file"] = o["file"];
+            if (o["file"].Type != JTokenType.String)
             {
                 response["status"] = "error";
                 response["code"] = "Bad-request";
-                response["message"] = $"UploadFile command with file field as {o[DestinationFile].Type.ToString()}, string was expected.";
+                response["message"] = $"UploadFile command with file field as {o["file"].Type.ToString()}, string was expected.";
                 Send(response, o);
                 return;
             }
 
 
-            string clientFilePath = (string)o[DestinationFile];
+            string clientFilePath = (string)o["file"];
             string filePath = GetBaseFile(clientFilePath);
-            response[DestinationFile] = clientFilePath;
+            response["file"] = clientFilePath;
 
             if (isInTheBox(filePath) && File.Exists(filePath))
             {
@@ -830,7 +830,7 @@ namespace SelmeRel
             };
 
 
-            if (!o.ContainsKey(DestinationFile))
+            if (!o.ContainsKey("file"))
             {
                 response["status"] = "error";
                 response["code"] = "Bad-request";
@@ -840,17 +840,17 @@ namespace SelmeRel
             }
 
 
-            response[DestinationFile] = o[DestinationFile];
-            if (o[DestinationFile].Type != JTokenType.String)
+            response["file"] = o["file"];
+            if (o["file"].Type != JTokenType.String)
             {
                 response["status"] = "error";
                 response["code"] = "Bad-request";
-                response["message"] = $"UploadFile command with file field as {o[DestinationFile].Type.ToString()}, string was expected.";
+                response["message"] = $"UploadFile command with file field as {o["file"].Type.ToString()}, string was expected.";
                 Send(response, o);
                 return;
             }
 
-            if (control((string)o[DestinationFile]))
+            if (control((string)o["file"]))
             {
                 response["status"] = "success";
             }

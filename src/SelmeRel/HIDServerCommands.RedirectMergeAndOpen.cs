@@ -119,19 +119,19 @@ namespace SelmeRel
         protected void GetOSVersionInfo(JObject o)
         {
             JObject r = new JObject();
-            var o2 = NativeMethods.GetVersionInfo();
+            var versionInfo = NativeMethods.GetVersionInfo();
 
             r["command"] = "GetOSVersionInfo";
-            r["dwOSVersionInfoSize"] = o2.dwOSVersionInfoSize;
-            r["dwMajorVersion"] = o2.dwMajorVersion;
-            r["dwMinorVersion"] = o2.dwMinorVersion;
-            r["dwBuildNumber"] = o2.dwBuildNumber;
-            r["dwPlatformId"] = o2.dwPlatformId;
-            r["scCSDversion"] = o2.szCSDVersion.ToString();
-            r["wServicePackMajor"] = o2.wServicePackMajor;
-            r["wServicePackMinor"] = o2.wServicePackMinor;
-            r["wSuiteMask"] = o2.wSuiteMask;
-            r["wProductType"] = o2.wProductType.ToString();
+            r["dwOSVersionInfoSize"] = versionInfo.dwOSVersionInfoSize;
+            r["dwMajorVersion"] = versionInfo.dwMajorVersion;
+            r["dwMinorVersion"] = versionInfo.dwMinorVersion;
+            r["dwBuildNumber"] = versionInfo.dwBuildNumber;
+            r["dwPlatformId"] = versionInfo.dwPlatformId;
+            r["scCSDversion"] = versionInfo.szCSDVersion.ToString();
+            r["wServicePackMajor"] = versionInfo.wServicePackMajor;
+            r["wServicePackMinor"] = versionInfo.wServicePackMinor;
+            r["wSuiteMask"] = versionInfo.wSuiteMask;
+            r["wProductType"] = versionInfo.wProductType.ToString();
             r["status"] = "success";
 
             Send(r, o); 
@@ -162,7 +162,7 @@ namespace SelmeRel
         {
             var supportedFileTypes = new HashSet<String>(new String[]{ "wav", FileFormatOgg });
             // This is the default chunk size when the request gives no bufferSize.
-            uint bufferSize = MF_REMOVE;
+            uint bufferSize = 4096;
             FileStream srcReadStream, dstWriteStream;
             bool overwrite = false;
 
@@ -288,7 +288,7 @@ namespace SelmeRel
             
             try
             {
-                String inFileName = this.baseDir + ((JValue)o["srcFile"]).ToString();
+                String inFileName = this.baseDir + o["srcFile"].ToString();
                 // Rejects paths that isInTheBox does not accept under baseDir. The check runs
                 // after joining, so relative segments in srcFile are covered.
                 if (!isInTheBox(inFileName))
@@ -772,9 +772,9 @@ namespace SelmeRel
 		void OnOpenCore()
 		{
 			base.OnOpen();
-			var sw = DateTime.Now;
+			var openedAt = DateTime.Now;
 			clientSessionId = WindowsHelper.GetSessionIdFromSocketContext(Context, connectionID);
-			Trace.WriteLine($"{sw.ToString("dd/MM/yyyy HH:mm:ss.fff")} opened connection {connectionID}" + $" sessionGuid={ID} clientSessionId={clientSessionId}" + " origin=" + origin + " remotePort=" + (Context?.UserEndPoint?.Port.ToString() ?? "?"));
+			Trace.WriteLine($"{openedAt.ToString("dd/MM/yyyy HH:mm:ss.fff")} opened connection {connectionID}" + $" sessionGuid={ID} clientSessionId={clientSessionId}" + " origin=" + origin + " remotePort=" + (Context?.UserEndPoint?.Port.ToString() ?? "?"));
 			// One entry per connection id is kept in the gateway list. A reconnect of the same
 			// object replaces the stale entry rather than adding a duplicate.
 			var oldServiceInSession = SocketDesktopGateway._services.FirstOrDefault(x => x.clientSessionId == this.clientSessionId && x.connectionID == this.connectionID);

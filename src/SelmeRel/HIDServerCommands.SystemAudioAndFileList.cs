@@ -123,7 +123,7 @@ namespace SelmeRel
 					// Raw PCM file: no writer, bytes go straight to the stream.
 					serverFileStream.Write(frame.Data, 0, frame.Length);
 				}
-				else if (serverDestination == "stream")
+				else if (serverDestination == DestinationStream)
 				{
 					// The frame buffer is already owned, so send it without a second copy.
 					SendStreamBinaryOwned(frame.Data);
@@ -201,9 +201,9 @@ namespace SelmeRel
 			long n = System.Threading.Interlocked.Increment(ref _streamFrameCount);
 			// Traces frame 1, then frames 100, 200, 300 and so on, which keeps the log small on a
 			// stream of many frames per second.
-			if (n == 1 || n % 100 == 0)
+			if (n == 1 || n % LogTraceSampleEvery == 0)
 			{
-				int preview = Math.Min(8, payload.Length);
+				int preview = Math.Min(BinaryPreviewBytes, payload.Length);
 				string head = BitConverter.ToString(payload, 0, preview);
 				Trace.WriteLine(DateTime.Now.ToString() + " System audio: stream binary #" + n + " " + payload.Length + "B head=" + head);
 			}
@@ -221,16 +221,16 @@ namespace SelmeRel
 			p = new StartParams
 			{
 				SampleRate = ReadIntOrDefault(o, "sampleRate", DefaultSampleRate),
-				Channels = ReadIntOrDefault(o, "channels", 1),
+				Channels = ReadIntOrDefault(o, "channels", DefaultChannels),
 				// s16le, 16-bit signed PCM LE, is the default;
 				// f32le is the extended path for max-precision workflows; opus is
 				// the stream-only bandwidth-optimised path.
-				Format = ReadStringOrDefault(o, "format", "s16le").ToLowerInvariant(),
-				Destination = ReadStringOrDefault(o, "destination", "stream").ToLowerInvariant(),
+				Format = ReadStringOrDefault(o, "format", DefaultFormat).ToLowerInvariant(),
+				Destination = ReadStringOrDefault(o, "destination", DefaultDestination).ToLowerInvariant(),
 				// 0.7 / 1.5 are the defaults for callers that don't ship the fields.
-				LoopbackGain = ReadGainOrDefault(o, "loopbackGain", 0.7f),
-				MicGain = ReadGainOrDefault(o, "micGain", 1.5f),
-				FileFormat = "wav"
+				LoopbackGain = ReadGainOrDefault(o, "loopbackGain", SystemAudioCapture.DefaultLoopbackGain),
+				MicGain = ReadGainOrDefault(o, "micGain", SystemAudioCapture.DefaultMicGain),
+				FileFormat = DefaultFileFormat
 			};
 			// Range checks run only after defaults are filled in, so an absent field always passes
 			// as its default.
@@ -238,15 +238,15 @@ namespace SelmeRel
 				return Fail(resp, "Bad-request", "sampleRate out of range (" + MinSampleRate + ".." + MaxSampleRate + ")");
 			if (p.Channels != 1 && p.Channels != 2)
 				return Fail(resp, "Bad-request", "channels must be 1 or 2");
-			if (p.Format != "s16le" && p.Format != FormatF32le && p.Format != "opus")
+			if (p.Format != FormatS16le && p.Format != FormatF32le && p.Format != FormatOpus)
 				return Fail(resp, "Bad-request", "format must be 's16le', 'f32le', or 'opus'");
-			if (p.Destination != "stream" && p.Destination != DestinationFile)
+			if (p.Destination != DestinationStream && p.Destination != DestinationFile)
 				return Fail(resp, "Bad-request", "destination must be 'stream' or 'file'");
-			if (p.Format == "opus")
+			if (p.Format == FormatOpus)
 			{
 				// Opus as capture format is meaningful only for streaming;
 				// files select Opus through fileFormat instead.
-				if (p.Destination != "stream")
+				if (p.Destination != DestinationStream)
 					return Fail(resp, "Bad-request", "format='opus' is only valid for destination='stream'; for files use destination='file' with fileFormat='opus'");
 				if (!OpusOggWriter.IsSupportedRate(p.SampleRate))
 					return Fail(resp, "Bad-request", "format='opus' " + OpusOggWriter.SupportedRateMessage);
@@ -255,29 +255,29 @@ namespace SelmeRel
 			{
 				// The file name is required as a string. A numeric or null file field is rejected
 				// rather than defaulted, unlike the optional fields.
-				if (!o.ContainsKey(DestinationFile) || o[DestinationFile].Type != JTokenType.String)
-					return Fail(resp, "Bad-request", "destination='file' requires a '" + DestinationFile + "' string field");
+				if (!o.ContainsKey("file") || o["file"].Type != JTokenType.String)
+					return Fail(resp, "Bad-request", "destination='file' requires a 'file' string field");
 				// Container for the captured bytes
 				//   wav  → RIFF/WAVE via S16LE_WaveWriter (only when format == s16le)
 				//   ogg  → OGG/Vorbis via OggWriter (only when format == s16le)
 				//   opus → Ogg/Opus via OpusOggWriter (only when format == s16le, at supported Opus rates)
 				//   pcm  → raw samples, no container
-				p.FileName = (string)o[DestinationFile];
-				p.FileFormat = ReadStringOrDefault(o, "fileFormat", "wav").ToLowerInvariant();
+				p.FileName = (string)o["file"];
+				p.FileFormat = ReadStringOrDefault(o, "fileFormat", DefaultFileFormat).ToLowerInvariant();
 				p.Overwrite = ReadBoolOrDefault(o, "overwrite", false);
-				if (p.FileFormat != "wav" && p.FileFormat != FileFormatOgg && p.FileFormat != "opus" && p.FileFormat != FileFormatPcm)
+				if (p.FileFormat != FileFormatWav && p.FileFormat != FileFormatOgg && p.FileFormat != FileFormatOpus && p.FileFormat != FileFormatPcm)
 					return Fail(resp, "Bad-request", "fileFormat must be 'wav', 'ogg', 'opus', or 'pcm'");
 				// wav and ogg can only take 16-bit input, so f32le captures are limited to the pcm
 				// file format.
-				if (p.FileFormat == "wav" || p.FileFormat == FileFormatOgg)
+				if (p.FileFormat == FileFormatWav || p.FileFormat == FileFormatOgg)
 				{
-					if (p.Format != "s16le") return Fail(resp, "Bad-request", "fileFormat '" + p.FileFormat + "' requires format='s16le'");
+					if (p.Format != FormatS16le) return Fail(resp, "Bad-request", "fileFormat '" + p.FileFormat + "' requires format='s16le'");
 				}
-				if (p.FileFormat == "opus")
+				if (p.FileFormat == FileFormatOpus)
 				{
 					if (!OpusOggWriter.IsSupportedRate(p.SampleRate))
 						return Fail(resp, "Bad-request", "fileFormat 'opus' " + OpusOggWriter.SupportedRateMessage);
-					if (p.Format != "s16le")
+					if (p.Format != FormatS16le)
 						return Fail(resp, "Bad-request", "fileFormat 'opus' requires format='s16le'");
 				}
 				// Resolves the name against the base directory and checks that
@@ -329,10 +329,10 @@ namespace SelmeRel
 		{
 			switch (p.FileFormat)
 			{
-				case "wav":  return new S16LE_WaveWriter(output, p.SampleRate, p.Channels);
+				case FileFormatWav:  return new S16LE_WaveWriter(output, p.SampleRate, p.Channels);
 				case FileFormatOgg:  return new OggWriter(output, p.SampleRate, p.Channels);
 				// The Opus file writer uses 64000 bit/s, the same rate as the stream path.
-				case "opus": return new OpusOggWriter(output, p.SampleRate, p.Channels, 64000);
+				case FileFormatOpus: return new OpusOggWriter(output, p.SampleRate, p.Channels, 64000);
 				case FileFormatPcm:  return null;
 				// TryParseStartParams rejects every other fileFormat, so this branch runs only if
 				// the two lists drift apart.
@@ -346,11 +346,11 @@ namespace SelmeRel
 		// mode or when the capture or encoder fails to start.
 		private bool TryStartCapture(StartParams p, JObject resp)
 		{
-			if (p.Destination == "stream" && isReadingFromBinaryFile)
+			if (p.Destination == DestinationStream && isReadingFromBinaryFile)
 				return Fail(resp, "Inopportune", "Cannot start stream-mode system audio capture on this connection while a file is being read over the WebSocket. Send StopReadingFromFile first.");
 
 			// The Opus stream encoder is fed s16le samples.
-			string captureFormat = (p.Destination == "stream" && p.Format == "opus") ? "s16le" : p.Format;
+			string captureFormat = (p.Destination == DestinationStream && p.Format == FormatOpus) ? FormatS16le : p.Format;
 			SystemAudioCapture newCap = new SystemAudioCapture
 			{
 				LoopbackGain = p.LoopbackGain,
@@ -380,7 +380,7 @@ namespace SelmeRel
 			// Resets the trace counter so that each capture logs its own frame #1.
 			System.Threading.Interlocked.Exchange(ref _streamFrameCount, 0);
 
-			if (p.Destination == "stream" && p.Format == "opus")
+			if (p.Destination == DestinationStream && p.Format == FormatOpus)
 			{
 				try
 				{
@@ -418,7 +418,7 @@ namespace SelmeRel
 			resp["micGain"] = _systemAudioCapture.MicGain;
 			// Opus replies carry container/codec instead of bitsPerSample, since the client
 			// receives Ogg pages and not raw samples.
-			if (p.Format == "opus")
+			if (p.Format == FormatOpus)
 			{
 				resp["container"] = FileFormatOgg;
 				resp["codec"] = "opus";
@@ -429,7 +429,7 @@ namespace SelmeRel
 			}
 			if (p.Destination == DestinationFile)
 			{
-				resp[DestinationFile] = p.FileName;
+				resp["file"] = p.FileName;
 				resp["fileFormat"] = p.FileFormat;
 			}
 		}
@@ -521,8 +521,8 @@ namespace SelmeRel
 			// Integer tokens convert as well. 2 becomes 2.0f, 9.5 clamps to 8, -1 clamps to 0, and
 			// a string such as "2" yields the default.
 			float f = (float)v;
-			if (f < 0f) f = 0f;
-			if (f > 8f) f = 8f;
+			if (f < SystemAudioCapture.MinGain) f = SystemAudioCapture.MinGain;
+			if (f > SystemAudioCapture.MaxGain) f = SystemAudioCapture.MaxGain;
 			return f;
 		}
 		
@@ -758,22 +758,22 @@ namespace SelmeRel
 
 					foreach (var fi in d.GetFiles())
 					{
-						JObject info2 = new JObject { };
+						JObject fileEntry = new JObject { };
 
-						if (needName) info2["name"] = fi.Name;
+						if (needName) fileEntry["name"] = fi.Name;
 						if (needSize)
 						{
 							var fileLength = fi.Length;
-							info2["size"] = fileLength;
+							fileEntry["size"] = fileLength;
 							usedSpace += fileLength;
 						}
 						// Times are converted to UTC so clients in other time zones compare them
 						// consistently.
-						if (needCreatedAt) info2["createdAt"] = fi.CreationTime.ToUniversalTime();
-						if (needModifiedAt) info2["modifiedAt"] = fi.LastWriteTime.ToUniversalTime();
-						if (needAccessedAt) info2["accessedAt"] = fi.LastAccessTime.ToUniversalTime();
+						if (needCreatedAt) fileEntry["createdAt"] = fi.CreationTime.ToUniversalTime();
+						if (needModifiedAt) fileEntry["modifiedAt"] = fi.LastWriteTime.ToUniversalTime();
+						if (needAccessedAt) fileEntry["accessedAt"] = fi.LastAccessTime.ToUniversalTime();
 
-						files.Add(info2);
+						files.Add(fileEntry);
 					}
 
 					if (usedSpace != 0) resp["usedSpace"] = usedSpace;
@@ -862,10 +862,10 @@ namespace SelmeRel
 			{
 				// Length is read inside the try because FileInfo throws if the file vanished after
 				// the Exists check.
-				FileInfo d = new FileInfo(fileName);
-				DateTime creaTime = d.CreationTime;
-				DateTime modiTime = d.LastWriteTime;
-				long fileLength = d.Length;
+				FileInfo fileInfo = new FileInfo(fileName);
+				DateTime creaTime = fileInfo.CreationTime;
+				DateTime modiTime = fileInfo.LastWriteTime;
+				long fileLength = fileInfo.Length;
 
 				resp["command"] = "GetFileInfo";
 				resp["file"] = o["file"];

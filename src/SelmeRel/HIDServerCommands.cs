@@ -106,7 +106,7 @@ namespace SelmeRel
 		private Boolean isReadingFromBinaryFile = false;
 		private BinaryReader binaryFileReader;
 		private Stream binaryFileReadStream;
-		private int binaryFileReadChunckSize;
+		private int binaryFileReadChunkSize;
 		private long binaryFileReadLength;
 
 		/// <summary>Binary file writer for the content.</summary>
@@ -269,7 +269,7 @@ namespace SelmeRel
 						Send(ret, o);
 						return;
 					}
-					alpha = (byte)((double)255 * (double)o["opacity"]);
+					alpha = (byte)(255 * (double)o["opacity"]);
 				}
 				else {
 					ret["status"] = "error";
@@ -279,7 +279,7 @@ namespace SelmeRel
 				}
 			}
 
-			string titleText = ((object)o["title"]).ToString();
+			string titleText = o["title"].ToString();
 			List<IntPtr> windowHandles = FindWindowsWithText(titleText);
 
 			if(windowHandles.Count==0) {
@@ -367,7 +367,7 @@ namespace SelmeRel
 				Send(ret, o);
 				return;
 			}
-			string titleText = ((object)o["title"]).ToString();
+			string titleText = o["title"].ToString();
 
 			IntPtr foundHWND = FuzzyWindowSearch(titleText);
 			if(foundHWND != IntPtr.Zero) {
@@ -510,7 +510,7 @@ namespace SelmeRel
 				return;
 			}
 
-			string titleText = ((object)o["title"]).ToString();
+			string titleText = o["title"].ToString();
 			List<IntPtr> windowHandles = FindWindowsWithText(titleText);
 
 			if(windowHandles.Count==0) {
@@ -549,7 +549,7 @@ namespace SelmeRel
 						Send(ret, o);
 						return;
 					}
-					alpha = (byte)((double)255 * (double)o["opacity"]);
+					alpha = (byte)(255 * (double)o["opacity"]);
 				}
 				else {
 					ret["status"] = "error";
@@ -581,7 +581,7 @@ namespace SelmeRel
 				return;
 			}
 
-			JObject userRGN = (JObject)makeRegion((JObject)o["region"]);
+			JObject userRGN = makeRegion((JObject)o["region"]);
 			
 			int wl = GetWindowLong(foundHWND, GWL_STYLE);
 			SetWindowLong(foundHWND, GWL_STYLE, wl & ~(WS_BORDER | WS_DLGFRAME | WS_CAPTION | WS_THICKFRAME | WS_MINIMIZE | WS_MAXIMIZEBOX | WS_SYSMENU));
@@ -613,8 +613,6 @@ namespace SelmeRel
 			Send(ret, o);
 		}
 		private Boolean checkRegion(JObject o) {
-			JObject ret = new JObject();
-
 			if(!o.ContainsKey("shape") || o["shape"].Type != JTokenType.String)
 				return false;
 
@@ -744,7 +742,7 @@ namespace SelmeRel
 				"CyteRaVC-Plugin.dll"
 			};
 
-			string ir = Program.getInstallationDir();
+			string installationDir = Program.getInstallationDir();
 
 			// Here basic check to verify that the caller knows the secret key.
 			using(var sha = System.Security.Cryptography.SHA256.Create()) {
@@ -759,34 +757,34 @@ namespace SelmeRel
 			ret["currentVersion"] = Application.ProductName+"-"+Application.ProductVersion;
 
 			foreach(string s in listOfFiles) {
-					String filename = Path.GetFullPath(ir + "\\" + s);
-					if(!filename.StartsWith(ir))
+					String filename = Path.GetFullPath(installationDir + "\\" + s);
+					if(!filename.StartsWith(installationDir))
 						continue;
-				JObject newFilE = new JObject();
+				JObject fileEntry = new JObject();
 
-				newFilE["file"] = s;
+				fileEntry["file"] = s;
 
 				if(File.Exists(filename)) {
 					try {
-						newFilE["key"] = GetIntegrityKey(filename);
+						fileEntry["key"] = GetIntegrityKey(filename);
 					}
 					catch(Exception) {
 
 					}
 				}
 				else {
-					newFilE["key"] = "<missing file>";
+					fileEntry["key"] = "<missing file>";
 				}
-				fileslist.Add(newFilE);
+				fileslist.Add(fileEntry);
 			}
 
 			ret["files"] = fileslist;
 
 			// Save the session's version
 			try {
-				FileStream fs = File.Open(ir+"\\version.json", FileMode.Create, FileAccess.Write);
-				BinaryWriter m_writer = new BinaryWriter(fs);
-				m_writer.Write(((object)ret).ToString().ToCharArray());
+				FileStream fs = File.Open(installationDir+"\\version.json", FileMode.Create, FileAccess.Write);
+				BinaryWriter writer = new BinaryWriter(fs);
+				writer.Write(ret.ToString().ToCharArray());
 				fs.Close();
 			}
 			catch(Exception) {
