@@ -33,11 +33,9 @@ public WavLayer(JObject s)
 	public WavLayer Intersect(WavLayer x)
 	{
 		var start = offset > x.offset ? offset : x.offset;
-		var end = (End < x.End ? End : x.End) - start;
-		if (end < 0) end = 0;
-		var new_length = end;
-		var sec = new WavLayer(start, new_length);
-		return sec;
+		var newLength = (End < x.End ? End : x.End) - start;
+		if (newLength < 0) newLength = 0;
+		return new WavLayer(start, newLength);
 	}
 
 	public static implicit operator JObject(WavLayer s)
@@ -248,8 +246,7 @@ public class WavLayers : System.Collections.Generic.List<WavLayer>
 
 		foreach (var x in s)
 		{
-			JObject xj = (JObject)x;
-			recording.Add(xj);
+			recording.Add((JObject)x);
 		}
 
 		return recording;

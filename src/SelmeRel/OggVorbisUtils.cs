@@ -29,13 +29,13 @@ namespace SelmeRel
 
             sChunkID = "fmt ";
             // The PCM fmt chunk body is always 16 bytes, which makes the whole header 44 bytes.
-            dwChunkSize = 16;
-            wFormatTag = 1;
+            dwChunkSize = WavHeaderConstants.FmtChunkBodyBytes;
+            wFormatTag = WavHeaderConstants.PcmFormatTag;
             wChannels = (UInt16)channels;
             dwSamplesPerSec = (UInt32)sampleRate;
-            wBitsPerSample = 16;
+            wBitsPerSample = WavHeaderConstants.BitsPerSampleS16;
             // Bytes per sample frame: with 16-bit samples, two channels give 4.
-            wBlockAlign = (UInt16)(wChannels * (wBitsPerSample / 8));
+            wBlockAlign = (UInt16)(wChannels * (wBitsPerSample / WavHeaderConstants.BitsPerByte));
             // For example, 16000 Hz with 4-byte frames gives 64000 bytes per second.
             dwAvgBytesPerSec = dwSamplesPerSec * wBlockAlign;
         }
@@ -109,9 +109,9 @@ namespace SelmeRel
             WriteHeaders(m_wavStream, m_WaveHeaderChunk, m_WaveFormatChunk, WavHeaderConstants.HeaderTotalBytes + dwDataEstimated);
         }
 
-        public void Write(byte[] x, int start, int count)
+        public void Write(byte[] buffer, int index, int count)
         {
-            m_wavStream.Write(x, start, count);
+            m_wavStream.Write(buffer, index, count);
             // The count is unsigned 32-bit, matching the WAV size fields, so more than 4 GiB of
             // data wraps around.
             m_dwDataCounted += (uint)count;
@@ -134,11 +134,11 @@ namespace SelmeRel
         {
             // Both sizes come from the file length passed in: the constructor passes the header
             // plus the estimated data, Finish the stream's length once every sample is written.
-            header.dwFileLength = (uint)(fsLength >= 8 ? (fsLength - 8) : 0);
+            header.dwFileLength = fsLength >= WavHeaderConstants.RiffPrefixBytes ? (fsLength - WavHeaderConstants.RiffPrefixBytes) : 0;
             // The data size is the RIFF size minus the 36 header bytes after it (4 "WAVE" + 24 fmt
             // chunk + 8 data chunk header). For example, a 1044-byte file gives a RIFF size of
             // 1036 and a data size of 1000.
-            var dwChunkSize = (uint)(header.dwFileLength >= 36 ? (header.dwFileLength - 36) : 0);
+            var dwDataChunkSize = header.dwFileLength >= 36 ? (header.dwFileLength - 36) : 0;
 
             header.WriteToStream(fs);
             format.WriteToStream(fs);
@@ -146,7 +146,7 @@ namespace SelmeRel
             // Write the data chunk header
             BinaryWriter writer = new BinaryWriter(fs);
             writer.Write("data".ToCharArray());
-            writer.Write(dwChunkSize);
+            writer.Write(dwDataChunkSize);
         }
     }
 }

@@ -154,7 +154,7 @@ namespace SelmeRel
 
             // This waits for regedit, so the plugin values are in place before the VC server
             // starts on the next line.
-            MangeRegistryValues();
+            ManageRegistryValues();
             CyteRaVCServerProgram.start();
             // Blocks until the main form closes.
             Application.Run(frm);
@@ -174,11 +174,11 @@ namespace SelmeRel
                 try
                 {
                     // FileMode.Create truncates the old content before the write.
-                    var writer = File.Open(Program.InstallationDir + "\\" + "version.json", FileMode.Create, FileAccess.Write);
-                    BinaryWriter w = new BinaryWriter(writer);
+                    var fs = File.Open(Program.InstallationDir + "\\" + "version.json", FileMode.Create, FileAccess.Write);
+                    BinaryWriter writer = new BinaryWriter(fs);
                     // Write(char[]) writes the encoded characters with no length prefix.
-                    w.Write(versionObj.ToString().ToCharArray());
-                    writer.Close();
+                    writer.Write(versionObj.ToString().ToCharArray());
+                    fs.Close();
                 }
                 catch
                 {
@@ -190,7 +190,7 @@ namespace SelmeRel
         /// Imports the .reg file only when it sits beside the exe and the key or any of Name, ip,
         /// enabled, port is missing.
         /// </summary>
-        private static void MangeRegistryValues()
+        private static void ManageRegistryValues()
         {
             try
             {

@@ -81,7 +81,6 @@ namespace SelmeRel
 
         public void RemoveListener(HIDServerCommands listener, IntPtr hDevice, RawInput.Win32.DeviceInfoHID deviceInfo)
         {
-            KeyValuePair<IntPtr, RawInput.Win32.DeviceInfoHID> handleCouple = new KeyValuePair<IntPtr, RawInput.Win32.DeviceInfoHID>(hDevice, deviceInfo);
             if (listeners.ContainsKey(hDevice))
             {
                 // get list

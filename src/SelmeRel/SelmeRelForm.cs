@@ -345,18 +345,18 @@ namespace SelmeRel {
             // declines.
             if (UploadWorker.ActiveUploads.Count != 0)
             {
-                string threadWordRationStr;
+                string pendingUploadsText;
                 if (UploadWorker.ActiveUploads.Count == 1)
                 {
-                    threadWordRationStr = "There is a pending upload thread.";
+                    pendingUploadsText = "There is a pending upload thread.";
                 }
                 else
                 {
-                    threadWordRationStr = "There are " + UploadWorker.ActiveUploads.Count.ToString() + " pending upload threads.";
+                    pendingUploadsText = "There are " + UploadWorker.ActiveUploads.Count.ToString() + " pending upload threads.";
                 }
 
                 // The two strings are joined with no space between them.
-                if (MessageBox.Show(threadWordRationStr + "Closing SelmeRel will result abort the uploads in progress.\nAre you sure you want to abort all the uploads in progress.", "Pending uploads",
+                if (MessageBox.Show(pendingUploadsText + "Closing SelmeRel will result abort the uploads in progress.\nAre you sure you want to abort all the uploads in progress.", "Pending uploads",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Stop) == DialogResult.Yes)
                 {
                     foreach (UploadWorker uthread in UploadWorker.ActiveUploads.Values)

@@ -81,7 +81,7 @@ namespace SelmeRel
          * WebServerSocket event processing
          * for the CyteRaVC local server connection 
          */
-        private void OnOpenRemoteConnection(object sernder, EventArgs e)
+        private void OnOpenRemoteConnection(object sender, EventArgs e)
         {
             int sessionId = unchecked((int)WindowsHelper.WTSGetActiveConsoleSessionId());
             if (SocketDesktopGateway.LocalToRemoteHostSessionMap.ContainsKey(sessionId))

@@ -63,7 +63,7 @@ set { _micGainValue = value; VolumeSampleProvider mp = _micVolume; if (mp != nul
 	public void Start(int targetSampleRate, int targetChannels, string targetFormat)
 	{
 		if (targetSampleRate <= 0) throw new ArgumentOutOfRangeException(nameof(targetSampleRate), "must be > 0");
-		if (targetChannels != CommonChannels && targetChannels != 2) throw new ArgumentOutOfRangeException(nameof(targetChannels), "must be 1 or 2");
+		if (targetChannels != 1 && targetChannels != 2) throw new ArgumentOutOfRangeException(nameof(targetChannels), "must be 1 or 2");
 		if (targetFormat != FormatS16le && targetFormat != FormatF32le) throw new ArgumentException("must be 's16le' or 'f32le'", nameof(targetFormat));
 		lock (_swapLock)
 		{
@@ -179,7 +179,7 @@ set { _micGainValue = value; VolumeSampleProvider mp = _micVolume; if (mp != nul
 			{
 				case BitsPerSampleS16: sp = new Pcm16BitToSampleProvider(src); break;
 				case 24: sp = new Pcm24BitToSampleProvider(src); break;
-				case BitsPerSampleF32: sp = new Pcm32BitToSampleProvider(src); break;
+				case 32: sp = new Pcm32BitToSampleProvider(src); break;
 				default: throw new NotSupportedException($"Unsupported PCM bit depth: {fmt.BitsPerSample}");
 			}
 		}

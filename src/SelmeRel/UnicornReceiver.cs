@@ -154,7 +154,7 @@ namespace SelmeRel
             Trace.WriteLine("UnicornReceiver: Received " + cbSize + " bytes");
             foreach (byte[] packet in packer.PackMoreData(dataBuffer))
             {
-                string serverResponse = Encoding.UTF8.GetString(packet).ToString();
+                string serverResponse = Encoding.UTF8.GetString(packet);
 
                 Trace.WriteLine("Packet of length " + serverResponse.Length);
                 Trace.WriteLine(serverResponse);

@@ -122,7 +122,7 @@ namespace SelmeRel
             {
                 foreach (byte[] packet in packer.PackMoreData(dataBuffer))
                 {
-                    string msg = Encoding.UTF8.GetString(packet).ToString();
+                    string msg = Encoding.UTF8.GetString(packet);
                     Trace.WriteLine(msg);
                     OnMessageFromChannel(msg);
                 }

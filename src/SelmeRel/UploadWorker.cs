@@ -27,11 +27,11 @@ namespace SelmeRel
         /// NOT_SET (0) is the default, so a fresh worker reads its state from the marker files
         /// until Status is assigned.
         /// </summary>
-        UploadWorker.UploadStatus internalStatus;
+        UploadStatus internalStatus;
         private string fileName;
 
 
-        UploadWorker.UploadStatus Status
+        UploadStatus Status
         {
             get
             {
@@ -118,12 +118,12 @@ namespace SelmeRel
         public static JObject RecoverUploadInfo(string file)
         {
             JObject ret = new JObject();
-            foreach (UploadWorker.UploadStatus stat in Enum.GetValues(typeof(UploadWorker.UploadStatus)))
+            foreach (UploadStatus stat in Enum.GetValues(typeof(UploadStatus)))
             {
-                string file2 = file + ".#" + stat.ToString();
-                if (File.Exists(file2))
+                string markerFile = file + ".#" + stat.ToString();
+                if (File.Exists(markerFile))
                 {
-                    ret[stat.ToString().ToLower()] = File.GetLastWriteTime(file2).ToUniversalTime();
+                    ret[stat.ToString().ToLower()] = File.GetLastWriteTime(markerFile).ToUniversalTime();
                 }
             }
             return ret;
@@ -131,7 +131,7 @@ namespace SelmeRel
 
         public static void ClearUploadInfo (string fname)
         {
-            foreach (UploadWorker.UploadStatus stat in Enum.GetValues(typeof(UploadWorker.UploadStatus)))
+            foreach (UploadStatus stat in Enum.GetValues(typeof(UploadStatus)))
             {
                 // NOT_SET and NOT_UPLOADED are probed too, so this also removes any markers with
                 // those names. Failures to delete are ignored.
@@ -177,7 +177,7 @@ namespace SelmeRel
                 if (this.ThreadHandle.IsAlive)
                 {
                     // Thread.Abort raises ThreadAbortException inside the upload thread;
-                    // ThreadStart catches it, marks INTERRUPTED and reports "aborted", and the
+                    // DoUpload catches it, marks INTERRUPTED and reports "aborted", and the
                     // finally still unregisters the worker.
                     this.ThreadHandle.Abort();
                 }
@@ -239,7 +239,7 @@ namespace SelmeRel
         {
             // The request and chunk size are captured by the closure; each call creates a new
             // thread and overwrites ThreadHandle.
-            var thr = new Thread(() => ThreadStart(req, chunkSize));
+            var thr = new Thread(() => DoUpload(req, chunkSize));
             this.ThreadHandle = thr;
             // As a background thread, the upload does not keep the process alive when it exits.
             thr.IsBackground = true;
@@ -249,7 +249,7 @@ namespace SelmeRel
         }
 
         
-        private void ThreadStart (HttpWebRequest req, int chunkSize)
+        private void DoUpload (HttpWebRequest req, int chunkSize)
         {
             JObject o = new JObject();
             try
