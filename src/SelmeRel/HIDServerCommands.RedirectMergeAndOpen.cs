@@ -51,7 +51,7 @@ namespace SelmeRel
                 }
                 return true;
             }
-            bool copyToDefaultSession = false;
+            bool forceRedirection = false;
             // Nothing is forwarded when there is neither a usable bridge nor a terminal websocket.
             if ((m_bridge == null || !m_bridge.CanSend()) && connectionToClientTerminal == null) return false;
             // A message already marked as redirected is handled here. Forwarding it again could
@@ -62,10 +62,10 @@ namespace SelmeRel
             // see it. A non-boolean value throws on the cast.
             if (o.ContainsKey("forceRedirection"))
             {
-                copyToDefaultSession = (bool)o["forceRedirection"];
+                forceRedirection = (bool)o["forceRedirection"];
                 o.Remove("forceRedirection");
             }
-            if (RedirectedByDefault[command] || copyToDefaultSession)
+            if (RedirectedByDefault[command] || forceRedirection)
             {
                 // Marks the message before it is sent, so the receiving terminal runs it locally
                 // instead of redirecting it back.
@@ -160,7 +160,7 @@ namespace SelmeRel
         /// </summary>
         protected void MergeWavLayers(JObject o)
         {
-            var supportedFileTypes = new HashSet<String>(new String[]{ "wav", FileFormatOgg });
+            var supportedFileTypes = new HashSet<String>(new String[]{ FileFormatWav, FileFormatOgg });
             // This is the default chunk size when the request gives no bufferSize.
             uint bufferSize = 4096;
             FileStream srcReadStream, dstWriteStream;
@@ -613,7 +613,7 @@ namespace SelmeRel
                     r["status"] = "error";
                     r["code"] = "Bad-request";
                     r["message"] = "layer[" + i.ToString() + "].offset+1 exceeds file length";
-                    r["layer"] = (JObject)layers[i];
+                    r["layer"] = layers[i];
                     Send(r, o);
                     return false;
                 }
@@ -624,7 +624,7 @@ namespace SelmeRel
                     r["status"] = "error";
                     r["code"] = "Bad-request";
                     r["message"] = "layer[" + i.ToString() + "].(offset + length) exceeds file length";
-                    r["layer"] = (JObject)layers[i];
+                    r["layer"] = layers[i];
                     Send(r, o);
                     return false;
                 }
@@ -676,8 +676,8 @@ namespace SelmeRel
                     r["code"] = "IO-Error";
                     // Stops at the first failing layer. Layers already written remain in the
                     // output.
-                    r["message"] = "Error while copying layer[" + index.ToString() + "] " + e.Message + e.StackTrace; ;
-                    r["layer"] = (JObject)layers[index];
+                    r["message"] = "Error while copying layer[" + index.ToString() + "] " + e.Message + e.StackTrace;
+                    r["layer"] = layers[index];
                     Send(r, o);
                     break;
                 }
@@ -791,8 +791,8 @@ namespace SelmeRel
 
 			if (IsRemoteSession(clientSessionId))
 			{
-				var localSessionInfo = Process.GetCurrentProcess().SessionId;
-				Trace.WriteLine($"HidServerCommand Open Connection between desktop sessions {clientSessionId} (client) and {localSessionInfo} (server)");
+				var localSessionId = Process.GetCurrentProcess().SessionId;
+				Trace.WriteLine($"HidServerCommand Open Connection between desktop sessions {clientSessionId} (client) and {localSessionId} (server)");
 				m_bridge = new VirtualChannelBridge(this);
 				// The virtual channel is used only when exactly one receiver matches. Zero or
 				// several matches fall back to a direct websocket to the client's IPv4 address.
@@ -819,11 +819,11 @@ namespace SelmeRel
 				acceptedRedirectOrigins.TryGetValue(channelUrl, out acceptedOrigin);
 				// The origin that last worked for this URL is tried first. If the handshake is
 				// refused with close code 1002, the other origin is tried once.
-				var wrongSequence = acceptedOrigin == legacyRedirectOrigin;
-				var code = ConnectToClientTerminalAs(channelUrl, wrongSequence ? legacyRedirectOrigin : redirectOrigin)?.Code;
+				var legacyOriginFirst = acceptedOrigin == legacyRedirectOrigin;
+				var code = ConnectToClientTerminalAs(channelUrl, legacyOriginFirst ? legacyRedirectOrigin : redirectOrigin)?.Code;
 				if (code == 1002)
 				{
-					var next = wrongSequence ? redirectOrigin : legacyRedirectOrigin;
+					var next = legacyOriginFirst ? redirectOrigin : legacyRedirectOrigin;
 					ConnectToClientTerminalAs(channelUrl, next);
 				}
 				// This returns true even when both attempts fail to connect. It returns false only
