@@ -177,8 +177,8 @@ namespace SelmeRel
                 if (this.ThreadHandle.IsAlive)
                 {
                     // Thread.Abort raises ThreadAbortException inside the upload thread;
-                    // DoUpload catches it, marks INTERRUPTED and reports "aborted", and the
-                    // finally still unregisters the worker.
+                    // DoUpload catches it, marks INTERRUPTED, ends the request and reports
+                    // "aborted", and the finally still unregisters the worker.
                     this.ThreadHandle.Abort();
                 }
             }
@@ -263,6 +263,8 @@ namespace SelmeRel
                 // Every failure path writes the INTERRUPTED marker before reporting, so
                 // RecoverUploadInfo shows that a failed upload was left unfinished.
                 Status = UploadStatus.INTERRUPTED;
+                // A streamed request closed short of its ContentLength is not ended by the close.
+                req.Abort();
                 o["file"] = Alias;
                 o["status"] = "aborted";
                 Report(o);
@@ -301,6 +303,7 @@ namespace SelmeRel
                         }
                     }
                 }
+                req.Abort();
                 
                 Report(o);
             }

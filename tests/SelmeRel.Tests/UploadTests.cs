@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -60,7 +61,7 @@ namespace SelmeRel.Tests
                             ctx.Response.OutputStream.Write(text, 0, text.Length);
                             ctx.Response.Close();
                         }
-                        catch (Exception) { ctx.Response.Abort(); }
+                        catch (Exception) { Body = ms.ToArray(); ctx.Response.Abort(); }
                     }
                 }
                 catch (Exception) { }
@@ -80,17 +81,26 @@ namespace SelmeRel.Tests
         static JObject Report(HidClient c, string status, string mode = "active", int timeoutMs = 30000)
             => c.Next(r => (string)r["command"] == "UploadFile" && (string)r["status"] == status && (string)r["mode"] == mode, timeoutMs);
 
-        // The worker's report may come before or after the command's reply.
-        static void Control(HidClient c, string command, string report)
+        // The worker's reports may come before or after the command's reply: all are taken in whatever
+        // order they come, and replied runs once the reply is in. Returns the reports in their order.
+        static JObject[] Control(HidClient c, string command, Action replied, params string[] reports)
         {
             c.Socket.Send("{\"command\":\"" + command + "\",\"file\":\"big.bin\"}");
-            for (int seen = 0; seen != 3;)
+            var seen = new List<JObject>();
+            for (bool reply = false; !reply || seen.Count < reports.Length;)
             {
-                JObject r = c.Next(m => (string)m["command"] == command || ((string)m["status"] == report && (string)m["mode"] == "active"), 30000);
-                if ((string)r["command"] == command)
+                JObject r = c.Next(m => (string)m["command"] == command
+                    || (seen.Count < reports.Length && (string)m["status"] == reports[seen.Count] && (string)m["mode"] == "active"), 30000);
+                if ((string)r["command"] != command)
+                    seen.Add(r);
+                else
+                {
                     Assert.Equal("success", (string)r["status"]);
-                seen |= (string)r["command"] == command ? 1 : 2;
+                    reply = true;
+                    replied?.Invoke();
+                }
             }
+            return seen.ToArray();
         }
 
         // A running worker first replays its last report under the request's contextData.
@@ -161,9 +171,7 @@ namespace SelmeRel.Tests
                 Assert.Equal("starting", (string)client.Request(req)["status"]);
                 Report(client, "progress");
                 Assert.Equal("Inopportune", (string)client.Request(req)["code"]);
-                Assert.Equal("success", (string)client.Request("{\"command\":\"PauseUpload\",\"file\":\"big.bin\"}")["status"]);
-                server.Gate.Set();
-                long left = (long)Report(client, "paused")["remainingBytes"];
+                long left = (long)Control(client, "PauseUpload", server.Gate.Set, "paused")[0]["remainingBytes"];
                 Assert.True(left > 0);
                 ProgramInstance.WaitUntil(() => Interlocked.Read(ref server.Received) == size - left, 10000, "the sent chunks");
                 Thread.Sleep(500);
@@ -177,33 +185,32 @@ namespace SelmeRel.Tests
                 Assert.NotNull(status["started"]);
                 Assert.Null(status["finished"]);
 
-                Control(client, "ResumeUpload", "resumed");
+                Control(client, "ResumeUpload", null, "resumed");
                 // Each page's reports carry its own contextData: the watcher sent none.
                 Assert.Null(Report(watcher, "resumed", "passive")["contextData"]);
                 Report(client, "done");
                 Report(watcher, "done", "passive");
                 Assert.Equal(size, server.Body.Length);
 
-                // Abort while the upload is blocked in a chunk.
+                // Abort once the upload is blocked in a chunk: its progress reports have stopped.
                 ProgramInstance.WaitUntil(() => !(bool)CheckStatus(client, "big.bin")["hasActiveWorker"], 10000, "the worker to end");
                 server.Gate.Reset();
                 Assert.Equal("starting", (string)client.Request(req)["status"]);
                 Report(client, "progress");
-                Control(client, "AbortUpload", "aborted");
+                try { while (true) Report(client, "progress", timeoutMs: 1000); } catch (TimeoutException) { }
+                Control(client, "AbortUpload", null, "aborted");
                 Assert.True(File.Exists(Path.Combine(program.StorageDir, "big.bin.#INTERRUPTED")));
                 server.Gate.Set();
+                ProgramInstance.WaitUntil(() => server.Body.Length < size, 10000, "the aborted request to end");
                 ProgramInstance.WaitUntil(() => !(bool)CheckStatus(client, "big.bin")["hasActiveWorker"], 10000, "the worker to end");
 
                 // The file is cut short while the upload is paused: the upload ends with an error.
                 server.Gate.Reset();
                 Assert.Equal("starting", (string)client.Request(req)["status"]);
                 Report(client, "progress");
-                Assert.Equal("success", (string)client.Request("{\"command\":\"PauseUpload\",\"file\":\"big.bin\"}")["status"]);
-                server.Gate.Set();
-                Report(client, "paused");
+                Control(client, "PauseUpload", server.Gate.Set, "paused");
                 File.WriteAllBytes(Path.Combine(program.StorageDir, "big.bin"), new byte[0]);
-                Control(client, "ResumeUpload", "resumed");
-                Report(client, "error");
+                Control(client, "ResumeUpload", null, "resumed", "error");
                 ProgramInstance.WaitUntil(() => !(bool)CheckStatus(client, "big.bin")["hasActiveWorker"], 10000, "the worker to end");
 
                 foreach (string cmd in new[] { "PauseUpload", "ResumeUpload", "AbortUpload" })
