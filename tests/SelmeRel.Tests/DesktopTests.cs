@@ -139,7 +139,6 @@ namespace SelmeRel.Tests
             if (profileDir.GetValue(null) == null)
                 profileDir.SetValue(null, profile);
             PropertyInfo sessionOf = typeof(HIDServerCommands).GetProperty("clientSessionId");
-            int before = SocketDesktopGateway._services.Count;
             var server = new WebSocketServer(Url);
             server.AddWebSocketService<HIDServerCommands>("/hid");
             server.AddWebSocketService<SocketDesktopGateway>("/desktop");
@@ -149,8 +148,11 @@ namespace SelmeRel.Tests
                 using (var hid = new HidClient(Url + "/hid", "http://localhost"))
                 using (var controller = new HidClient(Url + "/desktop", SocketDesktopGateway.ControllerOrigin))
                 {
-                    ProgramInstance.WaitUntil(() => SocketDesktopGateway._services.Count == before + 1, 10000, "the /hid connection");
-                    HIDServerCommands service = SocketDesktopGateway._services.Last();
+                    // The connection's service is taken from this server: the gateway's list may still
+                    // be losing a /hid connection of an earlier test while this one joins it.
+                    HIDServerCommands service = null;
+                    ProgramInstance.WaitUntil(() => (service = (HIDServerCommands)server.WebSocketServices["/hid"].Sessions.Sessions.SingleOrDefault()) != null
+                        && SocketDesktopGateway._services.Contains(service), 10000, "the /hid connection");
                     int id = service.connectionID;
 
                     // A reply without connectionID is only traced; so is a HIDInputMessage from a
